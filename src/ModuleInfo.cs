@@ -1,7 +1,7 @@
 #region NameSpaces
 
 using System.Runtime.Versioning;
-using LorveNoData.Context;
+using STCommonData.Context;
 
 #endregion
 

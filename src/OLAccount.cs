@@ -4,8 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
-using LorveNoData.Context;
-using LorveNoData.Extensions;
+using STCommonData.Context;
+using STCommonData.Extensions;
 
 #endregion
 

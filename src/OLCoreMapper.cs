@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using ObraTec.CategoryManagement;
-using ObraTec.Context;
-using ObraTec.BackupManagement;
+using STCommonData.CategoryManagement;
+using STCommonData.Context;
+using STCommonData.BackupManagement;
 using System.Linq;
 using System.Globalization;
 

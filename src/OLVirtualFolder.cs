@@ -1,7 +1,7 @@
 #region NameSpaces
 
 using System.Collections.Generic;
-using LorveNoData.BackupManagement;
+using STCommonData.BackupManagement;
 
 #endregion
 
