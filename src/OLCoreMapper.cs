@@ -770,11 +770,11 @@ namespace ZaldeNix
                     // under the cache root. The prefix match is case-insensitive and needs
                     // LastBackupedVersion to be set already.
                     string SearchString = string.Format(Path.Combine(LocalStorageRoot, "{0}_{1}_{2}_"),( File.ParentFolder).Id.ToString(), File.Id.ToString(), File.LastBackupedVersion.Id.ToString());
-                    // A backslash is appended so that enumeration returns paths in the same
-                    // "root\name" form as SearchString builds with Path.Combine. The descending
+                    // The root is enumerated as it is, so that paths come back in the same
+                    // form as SearchString builds with Path.Combine. The descending
                     // string sort means timestamps only order correctly when they have the same
                     // number of digits; for example "999" sorts above "1000".
-                    var filename = Directory.EnumerateFiles(LocalStorageRoot + "\\").Where(file => file.ToLower().StartsWith(SearchString.ToLower()) && file.ToLower().EndsWith(".dat")).OrderByDescending(file => file).FirstOrDefault();
+                    var filename = Directory.EnumerateFiles(LocalStorageRoot).Where(file => file.ToLower().StartsWith(SearchString.ToLower()) && file.ToLower().EndsWith(".dat")).OrderByDescending(file => file).FirstOrDefault();
 
                     string Temp;
                     if (!string.IsNullOrEmpty(filename))
@@ -823,7 +823,7 @@ namespace ZaldeNix
                 if (!string.IsNullOrEmpty(LocalStorageRoot) && Directory.Exists(LocalStorageRoot))
                 {
                     string SearchString = string.Format(Path.Combine(LocalStorageRoot, "{0}_{1}_{2}_"), (File.ParentFolder).Id.ToString(), File.Id.ToString(), File.LastBackupedVersion.Id.ToString());
-                    var filenames = Directory.EnumerateFiles(LocalStorageRoot + "\\").Where(file => file.ToLower().StartsWith(SearchString.ToLower()) && file.ToLower().EndsWith(".dat")).OrderByDescending(file => file);
+                    var filenames = Directory.EnumerateFiles(LocalStorageRoot).Where(file => file.ToLower().StartsWith(SearchString.ToLower()) && file.ToLower().EndsWith(".dat")).OrderByDescending(file => file);
                     OLHybridFileVersion LocalFile;
                     string Temp;
                     foreach (string filename in filenames)
@@ -3013,10 +3013,9 @@ namespace ZaldeNix
                     if (extensionsFilter.Count > 0)
                     {
                         string tempExt = null;
-                        // Extension includes the leading dot, so the filter entries must include
-                        // it too, for example ".doc". In Search, the extensions are compared
-                        // without the dot.
-                        tempExt = extensionsFilter.FirstOrDefault(x => x.ToLower() == itemFile.Extension.ToLower());
+                        // The filter entries have no leading dot, for example "doc", as in
+                        // Search, so the dot of Extension is left out of the comparison.
+                        tempExt = extensionsFilter.FirstOrDefault(x => x.ToLower() == itemFile.Extension.TrimStart('.').ToLower());
                         if (!string.IsNullOrEmpty(tempExt))
                         {
                             result.Add(itemFile.LastBackupedVersion);

@@ -3,8 +3,6 @@ using System.IO;
 using STCommonData.Context;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace ZaldeNix.Tests
 {
     public class OLAccountOfflineTests

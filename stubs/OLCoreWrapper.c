@@ -1,0 +1,880 @@
+/*
+ * Stand-in for the native core OLCoreWrapper.dll and the online backup service behind it.
+ * It exports only the functions the module calls, with the parameters and buffer layouts that
+ * src/OLCoreMapper.cs declares and parses, and does the service's work on a folder of this
+ * machine: the "server URL" is that folder.
+ *
+ *   <server>/<login>/member.txt                 the member: key=value lines (password=...)
+ *   <server>/<login>/<machine>/machine.txt      a machine: key=value lines (auth=<token>, ...)
+ *   <server>/<login>/<machine>/<drive>/         a backed-up volume named by its drive letter
+ *   <server>/<login>/<machine>/<drive>/.../<file>@<seconds>   one version of a file
+ *
+ * Ids are 31-bit hashes of the path below <server>, never 0; folder code 0 is the volume root.
+ * Strings: LPTStr and LPStr are UTF-8; Unicode StringBuilders and callback texts are UTF-16.
+ */
+#define _GNU_SOURCE
+#include <ctype.h>
+#include <dirent.h>
+#include <errno.h>
+#include <ftw.h>
+#include <limits.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <time.h>
+#include <unistd.h>
+
+#define EXPORT __attribute__((visibility("default")))
+#define KEYMAX 1024
+
+typedef int (*global_callback)(void *context, int control, void *data, int64_t bytes);
+
+enum { USER_OK = 0x01, USER_DELETED = 0x04, USER_SUSPENDED = 0x08, USER_AUTHENTICATED = 0x20,
+       USER_AUTHORIZED_BACKUP = 0x80, USER_AUTHORIZED_RESTORE = 0x100, USER_CANCELED = 0x400 };
+enum { CONTROL_SETDATASIZE = 2, CONTROL_SETFILENAME = 3, CONTROL_DATA_TRANSFER = 5 };
+enum { DELETE_ERROR_NOFILES = 1, DELETE_ERROR_DELETEFILES = 2 };
+
+/* ---------- small helpers ---------- */
+
+static uint64_t path_id(const char *rel)
+{
+    uint32_t h = 2166136261u;
+    for (const unsigned char *p = (const unsigned char *)rel; *p; p++)
+        h = (h ^ *p) * 16777619u;
+    h &= 0x7fffffffu;
+    return h ? h : 1;
+}
+
+static int is_dir(const char *path)
+{
+    struct stat st;
+    return stat(path, &st) == 0 && S_ISDIR(st.st_mode);
+}
+
+static void copy_str(char *dst, size_t cap, const char *src)
+{
+    if (cap == 0) return;
+    snprintf(dst, cap, "%s", src ? src : "");
+}
+
+/* Reads key from a key=value file; returns 1 when found. */
+static int kv_get(const char *file, const char *key, char *out, size_t cap)
+{
+    FILE *f = fopen(file, "r");
+    char line[KEYMAX * 2];
+    size_t klen = strlen(key);
+    int found = 0;
+    if (out && cap) out[0] = 0;
+    if (!f) return 0;
+    while (fgets(line, sizeof line, f)) {
+        line[strcspn(line, "\r\n")] = 0;
+        if (strncmp(line, key, klen) == 0 && line[klen] == '=') {
+            if (out) copy_str(out, cap, line + klen + 1);
+            found = 1;
+        }
+    }
+    fclose(f);
+    return found;
+}
+
+static long long kv_num(const char *file, const char *key)
+{
+    char v[64];
+    return kv_get(file, key, v, sizeof v) ? atoll(v) : 0;
+}
+
+/* Writes key=value into a key=value file, replacing the key's line or adding one. */
+static int kv_set(const char *file, const char *key, const char *value)
+{
+    char tmp[PATH_MAX], line[KEYMAX * 2];
+    size_t klen = strlen(key);
+    int done = 0;
+    FILE *in = fopen(file, "r"), *out;
+    snprintf(tmp, sizeof tmp, "%s.tmp", file);
+    out = fopen(tmp, "w");
+    if (!out) { if (in) fclose(in); return 0; }
+    while (in && fgets(line, sizeof line, in)) {
+        line[strcspn(line, "\r\n")] = 0;
+        if (strncmp(line, key, klen) == 0 && line[klen] == '=') {
+            if (!done) fprintf(out, "%s=%s\n", key, value ? value : "");
+            done = 1;
+        } else {
+            fprintf(out, "%s\n", line);
+        }
+    }
+    if (!done) fprintf(out, "%s=%s\n", key, value ? value : "");
+    if (in) fclose(in);
+    fclose(out);
+    return rename(tmp, file) == 0;
+}
+
+static int remove_entry(const char *path, const struct stat *st, int flag, struct FTW *ftw)
+{
+    (void)st; (void)flag; (void)ftw;
+    return remove(path);
+}
+
+static int remove_tree(const char *path)
+{
+    return nftw(path, remove_entry, 16, FTW_DEPTH | FTW_PHYS) == 0;
+}
+
+static void make_dirs(const char *path)
+{
+    char tmp[PATH_MAX];
+    copy_str(tmp, sizeof tmp, path);
+    for (char *p = tmp + 1; *p; p++)
+        if (*p == '/') { *p = 0; mkdir(tmp, 0755); *p = '/'; }
+    mkdir(tmp, 0755);
+}
+
+/* UTF-8 to UTF-16 into a buffer of cap units, always terminated. */
+static void to_utf16(uint16_t *dst, int cap, const char *src)
+{
+    const unsigned char *s = (const unsigned char *)(src ? src : "");
+    int n = 0;
+    if (!dst || cap <= 0) return;
+    while (*s && n < cap - 1) {
+        uint32_t c = *s++;
+        if (c >= 0xF0) { c = (c & 7) << 18; c |= (*s++ & 0x3F) << 12; c |= (*s++ & 0x3F) << 6; c |= *s++ & 0x3F; }
+        else if (c >= 0xE0) { c = (c & 15) << 12; c |= (*s++ & 0x3F) << 6; c |= *s++ & 0x3F; }
+        else if (c >= 0xC0) { c = (c & 31) << 6; c |= *s++ & 0x3F; }
+        if (c >= 0x10000) {
+            if (n + 2 > cap - 1) break;
+            c -= 0x10000;
+            dst[n++] = 0xD800 + (c >> 10);
+            dst[n++] = 0xDC00 + (c & 0x3FF);
+        } else {
+            dst[n++] = (uint16_t)c;
+        }
+    }
+    dst[n] = 0;
+}
+
+/* UTF-16 to UTF-8, always terminated. */
+static void from_utf16(const uint16_t *src, char *dst, size_t cap)
+{
+    size_t n = 0;
+    if (!src) { dst[0] = 0; return; }
+    for (; *src && n + 4 < cap; src++) {
+        uint32_t c = *src;
+        if (c >= 0xD800 && c < 0xDC00 && src[1] >= 0xDC00 && src[1] < 0xE000)
+            c = 0x10000 + ((c - 0xD800) << 10) + (*++src - 0xDC00);
+        if (c < 0x80) dst[n++] = c;
+        else if (c < 0x800) { dst[n++] = 0xC0 | (c >> 6); dst[n++] = 0x80 | (c & 0x3F); }
+        else if (c < 0x10000) { dst[n++] = 0xE0 | (c >> 12); dst[n++] = 0x80 | ((c >> 6) & 0x3F); dst[n++] = 0x80 | (c & 0x3F); }
+        else { dst[n++] = 0xF0 | (c >> 18); dst[n++] = 0x80 | ((c >> 12) & 0x3F); dst[n++] = 0x80 | ((c >> 6) & 0x3F); dst[n++] = 0x80 | (c & 0x3F); }
+    }
+    dst[n] = 0;
+}
+
+/* ---------- reply buffers ---------- */
+
+typedef struct { unsigned char *p; size_t n, cap; } buf;
+
+static void put(buf *b, const void *d, size_t n)
+{
+    if (b->n + n > b->cap) {
+        b->cap = (b->n + n) * 2 + 64;
+        b->p = realloc(b->p, b->cap);
+    }
+    memcpy(b->p + b->n, d, n);
+    b->n += n;
+}
+
+static void put32(buf *b, int32_t v) { put(b, &v, 4); }
+static void put64(buf *b, int64_t v) { put(b, &v, 8); }
+
+static void putstr(buf *b, const char *s)
+{
+    put32(b, (int32_t)strlen(s));
+    put(b, s, strlen(s));
+}
+
+/* Ends a list: the 4-byte header holds the count; an empty list gives no buffer. */
+static void *finish(buf *b, uint32_t count, uint32_t *out_count, uint32_t *out_len)
+{
+    *out_count = count;
+    *out_len = count ? (uint32_t)b->n : 0;
+    if (!count) { free(b->p); return NULL; }
+    memcpy(b->p, &count, 4);
+    return b->p;
+}
+
+EXPORT void FreeBuffer(void *p)
+{
+    free(p);
+}
+
+/* ---------- channels ---------- */
+
+typedef struct {
+    char server[PATH_MAX];
+    char login[256];       /* empty for an anonymous channel */
+    char machine[256];     /* the active machine, if any */
+    int open;
+} channel;
+
+static channel *channels;
+static int channel_count;
+
+static channel *new_channel(const char *server)
+{
+    channel *c;
+    channels = realloc(channels, sizeof(channel) * (channel_count + 1));
+    c = &channels[channel_count++];
+    memset(c, 0, sizeof *c);
+    copy_str(c->server, sizeof c->server, server);
+    c->open = 1;
+    return c;
+}
+
+static void *handle_of(channel *c) { return (void *)(intptr_t)(c - channels + 1); }
+
+/* The open channel behind a handle, or NULL; with member set, only a member's channel. */
+static channel *get_channel(void *h, int member)
+{
+    intptr_t i = (intptr_t)h - 1;
+    if (i < 0 || i >= channel_count || !channels[i].open) return NULL;
+    if (member && !channels[i].login[0]) return NULL;
+    return &channels[i];
+}
+
+static void member_file(const channel *c, char *out, size_t cap)
+{
+    snprintf(out, cap, "%s/%s/member.txt", c->server, c->login);
+}
+
+static void machine_file(const char *server, const char *login, const char *machine, char *out, size_t cap)
+{
+    snprintf(out, cap, "%s/%s/%s/machine.txt", server, login, machine);
+}
+
+/* Calls fn for each machine of a member; stops when fn returns non-zero and returns that. */
+typedef int (*machine_fn)(const char *server, const char *login, const char *machine, void *arg);
+
+static int each_machine(const char *server, const char *login, machine_fn fn, void *arg)
+{
+    char dir[PATH_MAX], path[PATH_MAX];
+    struct dirent **names;
+    int n, r = 0;
+    snprintf(dir, sizeof dir, "%s/%s", server, login);
+    n = scandir(dir, &names, NULL, alphasort);
+    for (int i = 0; i < n; i++) {
+        snprintf(path, sizeof path, "%s/%s", dir, names[i]->d_name);
+        if (!r && names[i]->d_name[0] != '.' && is_dir(path))
+            r = fn(server, login, names[i]->d_name, arg);
+        free(names[i]);
+    }
+    if (n >= 0) free(names);
+    return r;
+}
+
+static void machine_rel(const char *login, const char *machine, char *out, size_t cap)
+{
+    snprintf(out, cap, "%s/%s", login, machine);
+}
+
+static uint64_t machine_id(const char *login, const char *machine)
+{
+    char rel[PATH_MAX];
+    machine_rel(login, machine, rel, sizeof rel);
+    return path_id(rel);
+}
+
+typedef struct { const char *key; const char *value; char machine[256]; char login[256]; uint64_t id; } machine_query;
+
+static int match_machine_key(const char *server, const char *login, const char *machine, void *arg)
+{
+    machine_query *q = arg;
+    char file[PATH_MAX], value[KEYMAX];
+    if (q->key) {
+        machine_file(server, login, machine, file, sizeof file);
+        if (!kv_get(file, q->key, value, sizeof value) || !q->value[0] || strcmp(value, q->value) != 0) return 0;
+    } else if (machine_id(login, machine) != q->id) {
+        return 0;
+    }
+    copy_str(q->machine, sizeof q->machine, machine);
+    copy_str(q->login, sizeof q->login, login);
+    return 1;
+}
+
+/* Finds the member's machine whose machine.txt has key=value. */
+static int find_machine_by_key(const char *server, const char *login, const char *key, const char *value, machine_query *q)
+{
+    memset(q, 0, sizeof *q);
+    q->key = key;
+    q->value = value ? value : "";
+    return each_machine(server, login, match_machine_key, q);
+}
+
+/* Finds a machine with key=value among all the members of the server. */
+static int find_machine_anywhere(const char *server, const char *key, const char *value, machine_query *q)
+{
+    struct dirent **names;
+    char path[PATH_MAX];
+    int n = scandir(server, &names, NULL, alphasort), found = 0;
+    for (int i = 0; i < n; i++) {
+        snprintf(path, sizeof path, "%s/%s", server, names[i]->d_name);
+        if (!found && names[i]->d_name[0] != '.' && is_dir(path))
+            found = find_machine_by_key(server, names[i]->d_name, key, value, q);
+        free(names[i]);
+    }
+    if (n >= 0) free(names);
+    return found;
+}
+
+static int find_machine_by_id(const channel *c, uint64_t id, machine_query *q)
+{
+    memset(q, 0, sizeof *q);
+    q->id = id;
+    return each_machine(c->server, c->login, match_machine_key, q);
+}
+
+static char engine_machine[PATH_MAX];   /* <server>/<login>/<machine> of the backup engine */
+static void engine_load_settings(void);
+
+EXPORT void *OpenChannel(const char *server, const char *login, const char *password, int *status,
+                         int useProxy, const char *proxyHost, unsigned proxyPort, const char *user, const char *pass)
+{
+    char file[PATH_MAX], stored[KEYMAX];
+    channel *c;
+    (void)useProxy; (void)proxyHost; (void)proxyPort; (void)user; (void)pass;
+    if (status) *status = 0;
+    if (!server || !login || !login[0] || strchr(login, '/') || !password) return NULL;
+    snprintf(file, sizeof file, "%s/%s/member.txt", server, login);
+    if (!kv_get(file, "password", stored, sizeof stored) || strcmp(stored, password) != 0) return NULL;
+    c = new_channel(server);
+    copy_str(c->login, sizeof c->login, login);
+    if (status) *status = USER_OK | USER_AUTHENTICATED;
+    return handle_of(c);
+}
+
+EXPORT void *OpenChannelEx(const char *server, const char *machineAuth, int *status,
+                           int useProxy, const char *proxyHost, unsigned proxyPort, const char *user, const char *pass)
+{
+    machine_query q;
+    channel *c;
+    (void)useProxy; (void)proxyHost; (void)proxyPort; (void)user; (void)pass;
+    if (status) *status = 0;
+    if (!server || !machineAuth || !machineAuth[0] || !find_machine_anywhere(server, "auth", machineAuth, &q)) return NULL;
+    c = new_channel(server);
+    copy_str(c->login, sizeof c->login, q.login);
+    copy_str(c->machine, sizeof c->machine, q.machine);
+    snprintf(engine_machine, sizeof engine_machine, "%s/%s/%s", server, q.login, q.machine);
+    engine_load_settings();
+    if (status) *status = USER_OK | USER_AUTHENTICATED;
+    return handle_of(c);
+}
+
+EXPORT void *OpenChannelNoUser(const char *server, int useProxy, const char *proxyHost, unsigned proxyPort,
+                               const char *user, const char *pass)
+{
+    (void)useProxy; (void)proxyHost; (void)proxyPort; (void)user; (void)pass;
+    if (!server || !is_dir(server)) return NULL;
+    return handle_of(new_channel(server));
+}
+
+EXPORT void CloseChannel(void *h)
+{
+    channel *c = get_channel(h, 0);
+    if (c) c->open = 0;
+}
+
+EXPORT int SetActiveMachine(void *h, const char *machineAuth)
+{
+    channel *c = get_channel(h, 1);
+    machine_query q;
+    if (!c || !find_machine_by_key(c->server, c->login, "auth", machineAuth, &q)) return 0;
+    copy_str(c->machine, sizeof c->machine, q.machine);
+    return 1;
+}
+
+EXPORT int GetMachineInformation(void *h, int64_t machineCode, char *machineAuth)
+{
+    channel *c = get_channel(h, 1);
+    machine_query q;
+    char file[PATH_MAX];
+    if (machineAuth) machineAuth[0] = 0;
+    if (!c || !find_machine_by_id(c, (uint64_t)machineCode, &q)) return 0;
+    machine_file(c->server, c->login, q.machine, file, sizeof file);
+    return kv_get(file, "auth", machineAuth, 1024);
+}
+
+/* ---------- the backup index ---------- */
+
+typedef struct { char name[256]; int dir; long long secs; long long size; } entry;
+
+static int entry_order(const void *a, const void *b)
+{
+    const entry *x = a, *y = b;
+    int r = y->dir - x->dir;
+    if (!r) r = strcmp(x->name, y->name);
+    if (!r) r = (x->secs > y->secs) - (x->secs < y->secs);
+    return r;
+}
+
+/* Reads a folder of a volume: its subfolders first, then its files' versions (name@seconds),
+   by name and oldest first. */
+static int read_folder(const char *path, entry **out)
+{
+    DIR *d = opendir(path);
+    struct dirent *e;
+    struct stat st;
+    char full[PATH_MAX];
+    int n = 0, cap = 0;
+    *out = NULL;
+    if (!d) return 0;
+    while ((e = readdir(d))) {
+        entry it;
+        char *at;
+        if (e->d_name[0] == '.') continue;
+        snprintf(full, sizeof full, "%s/%s", path, e->d_name);
+        if (stat(full, &st) != 0) continue;
+        memset(&it, 0, sizeof it);
+        copy_str(it.name, sizeof it.name, e->d_name);
+        if (S_ISDIR(st.st_mode)) {
+            it.dir = 1;
+            it.secs = st.st_mtime;
+        } else {
+            at = strrchr(it.name, '@');
+            if (!S_ISREG(st.st_mode) || !at || at == it.name || !at[1] || strspn(at + 1, "0123456789") != strlen(at + 1)) continue;
+            *at = 0;
+            it.secs = atoll(at + 1);
+            it.size = st.st_size;
+        }
+        if (n == cap) *out = realloc(*out, sizeof(entry) * (cap = cap * 2 + 16));
+        (*out)[n++] = it;
+    }
+    closedir(d);
+    qsort(*out, n, sizeof(entry), entry_order);
+    return n;
+}
+
+/* Number of versions in the run of entries starting at i (1 for a folder). */
+static int run_length(const entry *e, int n, int i)
+{
+    int j = i + 1;
+    if (e[i].dir) return 1;
+    while (j < n && !e[j].dir && strcmp(e[j].name, e[i].name) == 0) j++;
+    return j - i;
+}
+
+static void child_rel(const char *rel, const char *name, char *out, size_t cap)
+{
+    snprintf(out, cap, "%s/%s", rel, name);
+}
+
+static uint64_t version_id(const char *file_rel, long long secs)
+{
+    char rel[PATH_MAX];
+    snprintf(rel, sizeof rel, "%s@%lld", file_rel, secs);
+    return path_id(rel);
+}
+
+typedef struct { char letter; char abs[PATH_MAX]; char rel[PATH_MAX]; uint64_t id; } volume;
+
+/* The volumes of a machine: its folders named by a drive letter. */
+static int list_volumes(const char *server, const char *login, const char *machine, volume *out, int max)
+{
+    char dir[PATH_MAX];
+    entry *e;
+    int n, count = 0;
+    snprintf(dir, sizeof dir, "%s/%s/%s", server, login, machine);
+    n = read_folder(dir, &e);
+    for (int i = 0; i < n && count < max; i++) {
+        if (!e[i].dir || strlen(e[i].name) != 1 || !isalpha((unsigned char)e[i].name[0])) continue;
+        out[count].letter = toupper((unsigned char)e[i].name[0]);
+        snprintf(out[count].abs, sizeof out[count].abs, "%s/%s", dir, e[i].name);
+        snprintf(out[count].rel, sizeof out[count].rel, "%s/%s/%s", login, machine, e[i].name);
+        out[count].id = path_id(out[count].rel);
+        count++;
+    }
+    free(e);
+    return count;
+}
+
+/* Finds the folder with the id below abs; fills its paths. */
+static int find_folder(const char *abs, const char *rel, uint64_t id, char *oabs, char *orel)
+{
+    entry *e;
+    int n = read_folder(abs, &e), found = 0;
+    char cabs[PATH_MAX], crel[PATH_MAX];
+    for (int i = 0; i < n && !found && e[i].dir; i++) {
+        child_rel(abs, e[i].name, cabs, sizeof cabs);
+        child_rel(rel, e[i].name, crel, sizeof crel);
+        if (path_id(crel) == id) {
+            copy_str(oabs, PATH_MAX, cabs);
+            copy_str(orel, PATH_MAX, crel);
+            found = 1;
+        } else {
+            found = find_folder(cabs, crel, id, oabs, orel);
+        }
+    }
+    free(e);
+    return found;
+}
+
+typedef struct { char abs[PATH_MAX]; char rel[PATH_MAX]; } place;
+
+/* The folder of a member's machine and volume; folder code 0 is the volume root. */
+static int resolve_folder(const channel *c, uint64_t m, uint64_t v, uint64_t f, place *p)
+{
+    machine_query q;
+    volume vols[26];
+    int n;
+    if (!find_machine_by_id(c, m, &q)) return 0;
+    n = list_volumes(c->server, c->login, q.machine, vols, 26);
+    for (int i = 0; i < n; i++) {
+        if (vols[i].id != v) continue;
+        if (f == 0) {
+            copy_str(p->abs, sizeof p->abs, vols[i].abs);
+            copy_str(p->rel, sizeof p->rel, vols[i].rel);
+            return 1;
+        }
+        return find_folder(vols[i].abs, vols[i].rel, f, p->abs, p->rel);
+    }
+    return 0;
+}
+
+/* Finds a file of the folder by id: its entries start at *first and number *count. */
+static int find_file(const place *p, uint64_t file, entry **e, int *first, int *count)
+{
+    char rel[PATH_MAX];
+    int n = read_folder(p->abs, e);
+    for (int i = 0; i < n; i += run_length(*e, n, i)) {
+        child_rel(p->rel, (*e)[i].name, rel, sizeof rel);
+        if (!(*e)[i].dir && path_id(rel) == file) {
+            *first = i;
+            *count = run_length(*e, n, i);
+            return 1;
+        }
+    }
+    return 0;
+}
+
+/* Finds one version of a file: fills the path of its bytes. */
+static int find_version(const channel *c, uint64_t m, uint64_t v, uint64_t f, uint64_t file, uint64_t version, char *path)
+{
+    place p;
+    entry *e = NULL;
+    int first, count, found = 0;
+    char rel[PATH_MAX];
+    if (resolve_folder(c, m, v, f, &p) && find_file(&p, file, &e, &first, &count)) {
+        child_rel(p.rel, e[first].name, rel, sizeof rel);
+        for (int i = first; i < first + count && !found; i++) {
+            if (version_id(rel, e[i].secs) == version) {
+                snprintf(path, PATH_MAX, "%s/%s@%lld", p.abs, e[i].name, e[i].secs);
+                found = 1;
+            }
+        }
+    }
+    free(e);
+    return found;
+}
+
+typedef struct { uint64_t machine; uint64_t file_count; uint64_t bytes; } totals;
+
+static void add_totals(const char *abs, totals *t)
+{
+    entry *e;
+    char child[PATH_MAX];
+    int n = read_folder(abs, &e);
+    for (int i = 0; i < n; i++) {
+        if (e[i].dir) {
+            child_rel(abs, e[i].name, child, sizeof child);
+            add_totals(child, t);
+        } else {
+            t->file_count++;
+            t->bytes += e[i].size;
+        }
+    }
+    free(e);
+}
+
+static void put_machine(buf *b, const char *server, const char *login, const char *machine, int ex)
+{
+    char file[PATH_MAX], value[KEYMAX];
+    volume vols[26];
+    totals t = {0, 0, 0};
+    int n = list_volumes(server, login, machine, vols, 26);
+    for (int i = 0; i < n; i++) add_totals(vols[i].abs, &t);
+    machine_file(server, login, machine, file, sizeof file);
+    putstr(b, machine);
+    put64(b, machine_id(login, machine));
+    put32(b, (int32_t)kv_num(file, "created"));
+    kv_get(file, "servicetag", value, sizeof value);
+    putstr(b, value);
+    put64(b, t.file_count);
+    put64(b, t.bytes);
+    kv_get(file, "auth", value, sizeof value);
+    putstr(b, value);
+    if (!ex) return;
+    put32(b, (int32_t)kv_num(file, "archive"));
+    kv_get(file, "license", value, sizeof value);
+    putstr(b, value);
+    put64(b, kv_get(file, "expiry", value, sizeof value) ? atoll(value) : -1);
+    put64(b, kv_num(file, "bucket"));
+}
+
+typedef struct { buf b; uint32_t count; int ex; } machine_list;
+
+static int add_machine(const char *server, const char *login, const char *machine, void *arg)
+{
+    machine_list *l = arg;
+    put_machine(&l->b, server, login, machine, l->ex);
+    l->count++;
+    return 0;
+}
+
+static void *load_machines(void *h, uint32_t *count, uint32_t *len, int ex)
+{
+    channel *c = get_channel(h, 1);
+    machine_list l;
+    *count = *len = 0;
+    if (!c) return NULL;
+    memset(&l, 0, sizeof l);
+    l.ex = ex;
+    put32(&l.b, 0);
+    each_machine(c->server, c->login, add_machine, &l);
+    return finish(&l.b, l.count, count, len);
+}
+
+EXPORT void *loadMachines(void *h, uint32_t *count, uint32_t *len) { return load_machines(h, count, len, 0); }
+
+EXPORT void *loadMachinesEx(void *h, uint32_t *count, uint32_t *len) { return load_machines(h, count, len, 1); }
+
+static int add_volumes(const char *server, const char *login, const char *machine, void *arg)
+{
+    machine_list *l = arg;
+    volume vols[26];
+    char mount[4];
+    int n = list_volumes(server, login, machine, vols, 26);
+    for (int i = 0; i < n; i++) {
+        snprintf(mount, sizeof mount, "%c:\\", vols[i].letter);
+        putstr(&l->b, mount);
+        put64(&l->b, machine_id(login, machine));
+        put64(&l->b, vols[i].id);
+        l->count++;
+    }
+    return 0;
+}
+
+EXPORT void *loadVolumes(void *h, uint32_t *count, uint32_t *len)
+{
+    channel *c = get_channel(h, 1);
+    machine_list l;
+    *count = *len = 0;
+    if (!c) return NULL;
+    memset(&l, 0, sizeof l);
+    put32(&l.b, 0);
+    each_machine(c->server, c->login, add_volumes, &l);
+    return finish(&l.b, l.count, count, len);
+}
+
+EXPORT void *loadFolderByFolderCode(void *h, uint32_t *count, uint32_t *len, uint64_t m, uint64_t v, uint64_t f)
+{
+    channel *c = get_channel(h, 1);
+    place p;
+    entry *e;
+    buf b = {0};
+    uint32_t records = 0;
+    char rel[PATH_MAX];
+    int n;
+    *count = *len = 0;
+    if (!c || !resolve_folder(c, m, v, f, &p)) return NULL;
+    n = read_folder(p.abs, &e);
+    put32(&b, 0);
+    for (int i = 0, run; i < n; i += run, records++) {
+        const entry *last;
+        run = run_length(e, n, i);
+        last = &e[i + run - 1];
+        child_rel(p.rel, e[i].name, rel, sizeof rel);
+        putstr(&b, e[i].name);
+        put32(&b, (int32_t)last->secs);
+        put64(&b, last->size);
+        put32(&b, e[i].dir ? 2 : 1);
+        put64(&b, e[i].dir ? path_id(rel) : f);
+        put64(&b, e[i].dir ? 0 : path_id(rel));
+        put32(&b, e[i].dir ? 0 : run);
+        put64(&b, e[i].dir ? 0 : version_id(rel, last->secs));
+        put32(&b, 0);
+        put32(&b, 0);
+    }
+    free(e);
+    return finish(&b, records, count, len);
+}
+
+EXPORT void *loadVersion(void *h, uint32_t *count, uint32_t *len, uint64_t m, uint64_t v, uint64_t f, uint64_t file)
+{
+    channel *c = get_channel(h, 1);
+    place p;
+    entry *e = NULL;
+    buf b = {0};
+    int first = 0, n = 0;
+    char rel[PATH_MAX];
+    *count = *len = 0;
+    if (!c || !resolve_folder(c, m, v, f, &p) || !find_file(&p, file, &e, &first, &n)) { free(e); return NULL; }
+    child_rel(p.rel, e[first].name, rel, sizeof rel);
+    put32(&b, 0);
+    for (int i = first; i < first + n; i++) {
+        put64(&b, version_id(rel, e[i].secs));
+        put32(&b, (int32_t)e[i].secs);
+        put64(&b, e[i].size);
+    }
+    free(e);
+    return finish(&b, n, count, len);
+}
+
+typedef struct { buf b; uint32_t count; const char *needle; uint64_t machine; uint64_t volume; char letter; } search;
+
+/* Adds the hits below one folder; win is its path on the volume, such as "\Docs" ("" at the root). */
+static void search_folder(search *s, const char *abs, const char *rel, const char *win, uint64_t folder)
+{
+    entry *e;
+    int n = read_folder(abs, &e);
+    char cabs[PATH_MAX], crel[PATH_MAX], cwin[PATH_MAX], full[PATH_MAX];
+    for (int i = 0, run; i < n; i += run) {
+        const entry *last;
+        int hit;
+        run = run_length(e, n, i);
+        last = &e[i + run - 1];
+        child_rel(abs, e[i].name, cabs, sizeof cabs);
+        child_rel(rel, e[i].name, crel, sizeof crel);
+        snprintf(cwin, sizeof cwin, "%s\\%s", win, e[i].name);
+        snprintf(full, sizeof full, "%c:%s", s->letter, cwin);
+        hit = strcasestr(full, s->needle) != NULL;
+        if (hit) {
+            put64(&s->b, s->machine);
+            put64(&s->b, s->volume);
+            put64(&s->b, e[i].dir ? path_id(crel) : folder);
+            put32(&s->b, e[i].dir ? 1 : 0);
+            put64(&s->b, e[i].dir ? 0 : path_id(crel));
+            put64(&s->b, e[i].dir ? 0 : version_id(crel, last->secs));
+            put32(&s->b, (int32_t)last->secs);
+            put64(&s->b, last->size);
+            put32(&s->b, 0);
+            putstr(&s->b, e[i].dir ? cwin : (win[0] ? win : "\\"));
+            putstr(&s->b, e[i].name);
+            s->count++;
+        }
+        if (e[i].dir) search_folder(s, cabs, crel, cwin, path_id(crel));
+    }
+    free(e);
+}
+
+EXPORT void *Search(void *h, uint64_t machineId, const char *text, uint32_t *len)
+{
+    channel *c = get_channel(h, 1);
+    machine_query q;
+    volume vols[26];
+    search s;
+    char needle[KEYMAX];
+    size_t l;
+    int n;
+    *len = 0;
+    if (!c || !text) return NULL;
+    copy_str(needle, sizeof needle, text + strspn(text, "%"));
+    for (l = strlen(needle); l > 0 && needle[l - 1] == '%'; l--) needle[l - 1] = 0;
+    memset(&s, 0, sizeof s);
+    s.needle = needle;
+    s.machine = machineId;
+    put32(&s.b, 0);
+    put32(&s.b, 0);
+    if (find_machine_by_id(c, machineId, &q)) {
+        n = list_volumes(c->server, c->login, q.machine, vols, 26);
+        for (int i = 0; i < n; i++) {
+            s.volume = vols[i].id;
+            s.letter = vols[i].letter;
+            search_folder(&s, vols[i].abs, vols[i].rel, "", 0);
+        }
+    }
+    memcpy(s.b.p + 4, &s.count, 4);
+    *len = (uint32_t)s.b.n;
+    return s.b.p;
+}
+
+/* ---------- restore and delete ---------- */
+
+/* Copies a file, telling the callback its name, its size and each block sent. */
+static int copy_reporting(const char *from, const char *to, global_callback cb)
+{
+    FILE *in = fopen(from, "rb"), *out;
+    struct stat st;
+    char block[65536];
+    uint16_t name[PATH_MAX];
+    size_t n;
+    if (!in) return 0;
+    out = fopen(to, "wb");
+    if (!out) { fclose(in); return 0; }
+    fstat(fileno(in), &st);
+    if (cb) {
+        to_utf16(name, PATH_MAX, to);
+        cb(NULL, CONTROL_SETFILENAME, name, 0);
+        cb(NULL, CONTROL_SETDATASIZE, NULL, st.st_size);
+    }
+    while ((n = fread(block, 1, sizeof block, in)) > 0) {
+        fwrite(block, 1, n, out);
+        if (cb) cb(NULL, CONTROL_DATA_TRANSFER, NULL, (int64_t)n);
+    }
+    fclose(in);
+    return fclose(out) == 0;
+}
+
+EXPORT unsigned RestoreFile(void *h, uint64_t m, uint64_t v, uint64_t f, uint64_t file, uint64_t archive,
+                            const char *filename, uint64_t filesize, const char *restoreRoot, global_callback cb)
+{
+    channel *c = get_channel(h, 1);
+    char source[PATH_MAX];
+    (void)filesize; (void)restoreRoot;
+    if (!c || !filename || !find_version(c, m, v, f, file, archive, source)) return 0;
+    return copy_reporting(source, filename, cb);
+}
+
+/* The local delta file holds the bytes of a version newer than the server's one it is based on. */
+EXPORT unsigned RestoreHybridFile(void *h, uint64_t m, uint64_t v, uint64_t f, uint64_t file, uint64_t archive,
+                                  const char *localRoot, const char *localFile, const char *target, global_callback cb)
+{
+    channel *c = get_channel(h, 1);
+    char base[PATH_MAX], delta[PATH_MAX];
+    if (!c || !localRoot || !localFile || !target || !find_version(c, m, v, f, file, archive, base)) return 0;
+    snprintf(delta, sizeof delta, "%s/%s", localRoot, localFile);
+    return copy_reporting(delta, target, cb);
+}
+
+EXPORT int DeleteServerFileEx(void *h, uint64_t m, uint64_t v, uint64_t f, uint64_t file, uint64_t archive, int *reason)
+{
+    channel *c = get_channel(h, 1);
+    place p;
+    entry *e = NULL;
+    int first, count, ok = 1;
+    char path[PATH_MAX];
+    (void)archive;
+    *reason = DELETE_ERROR_NOFILES;
+    if (!c || !resolve_folder(c, m, v, f, &p) || !find_file(&p, file, &e, &first, &count)) { free(e); return 0; }
+    for (int i = first; i < first + count; i++) {
+        snprintf(path, sizeof path, "%s/%s@%lld", p.abs, e[i].name, e[i].secs);
+        ok &= remove(path) == 0;
+    }
+    free(e);
+    *reason = ok ? 0 : DELETE_ERROR_DELETEFILES;
+    return ok;
+}
+
+EXPORT int DeleteServerFolderEx(void *h, uint64_t m, uint64_t v, uint64_t f, int *reason)
+{
+    channel *c = get_channel(h, 1);
+    place p;
+    *reason = DELETE_ERROR_NOFILES;
+    if (!c || !resolve_folder(c, m, v, f, &p)) return 0;
+    *reason = remove_tree(p.abs) ? 0 : DELETE_ERROR_DELETEFILES;
+    return *reason == 0;
+}
+
+/* ---------- the backup engine ---------- */
+
+static void engine_load_settings(void)
+{
+}
