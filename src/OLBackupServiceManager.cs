@@ -206,6 +206,11 @@ namespace ZaldeNix
                         this.isBackingUp = true;
                         // Start time is the base for the time-left estimate in CalculateEta.
                         backupProcessStarted = DateTime.Now;
+                        var backupStart = this.OnBackupStart;
+                        if (backupStart != null)
+                        {
+                            backupStart(KD_last_status_code.en_lsc_default_code);
+                        }
 
                         // Polling runs on its own thread so this call returns at once; the thread
                         // ends when the backup stops.
@@ -304,10 +309,14 @@ namespace ZaldeNix
         private void GetStep(IntPtr lastStatus, int last_status_code)
         {
             bool needCancelate = false;
-            // The string is read but not kept.
-            Marshal.PtrToStringUni(lastStatus);
+            var stepChanged = this.OnStepChanged;
+            if (stepChanged != null)
+            {
+                stepChanged(Marshal.PtrToStringUni(lastStatus));
+            }
 
             var kd = (KD_last_status_code)last_status_code;
+            this.lastErrorCode = kd;
 
             switch (kd)
             {

@@ -18,10 +18,14 @@
 #include <errno.h>
 #include <ftw.h>
 #include <limits.h>
+#include <netdb.h>
+#include <pthread.h>
+#include <signal.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/socket.h>
 #include <sys/stat.h>
 #include <time.h>
 #include <unistd.h>
@@ -334,7 +338,7 @@ static int find_machine_by_id(const channel *c, uint64_t id, machine_query *q)
 }
 
 static char engine_machine[PATH_MAX];   /* <server>/<login>/<machine> of the backup engine */
-static void engine_load_settings(void);
+static void engine_use_machine(const char *path);
 
 EXPORT void *OpenChannel(const char *server, const char *login, const char *password, int *status,
                          int useProxy, const char *proxyHost, unsigned proxyPort, const char *user, const char *pass)
@@ -357,14 +361,15 @@ EXPORT void *OpenChannelEx(const char *server, const char *machineAuth, int *sta
 {
     machine_query q;
     channel *c;
+    char file[PATH_MAX];
     (void)useProxy; (void)proxyHost; (void)proxyPort; (void)user; (void)pass;
     if (status) *status = 0;
     if (!server || !machineAuth || !machineAuth[0] || !find_machine_anywhere(server, "auth", machineAuth, &q)) return NULL;
     c = new_channel(server);
     copy_str(c->login, sizeof c->login, q.login);
     copy_str(c->machine, sizeof c->machine, q.machine);
-    snprintf(engine_machine, sizeof engine_machine, "%s/%s/%s", server, q.login, q.machine);
-    engine_load_settings();
+    snprintf(file, sizeof file, "%s/%s/%s", server, q.login, q.machine);
+    engine_use_machine(file);
     if (status) *status = USER_OK | USER_AUTHENTICATED;
     return handle_of(c);
 }
@@ -875,6 +880,340 @@ EXPORT int DeleteServerFolderEx(void *h, uint64_t m, uint64_t v, uint64_t f, int
 
 /* ---------- the backup engine ---------- */
 
+enum { STEP_SENDING_FILE = 3, STEP_CANCELLED = 6, STEP_SEARCHING = 12, STEP_INITIALIZE = 16,
+       STEP_NO_FOLDERS = 20, STEP_UP_TO_DATE = 21, STEP_DEFAULT = 0xFFFF };
+
+typedef void (*step_callback)(const uint16_t *text, int code);
+typedef void (*progress_callback)(int total, int estimate, int current, const uint16_t *file);
+
+static pthread_mutex_t engine_lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_t engine_thread;
+static char engine_source[PATH_MAX];    /* the local folder backed up, from machine.txt */
+static char engine_file[PATH_MAX];      /* the file being sent */
+static int engine_running, engine_joinable, engine_cancel, engine_step = STEP_DEFAULT;
+static int engine_total, engine_done;
+
 static void engine_load_settings(void)
 {
+    char file[PATH_MAX], source[PATH_MAX];
+    snprintf(file, sizeof file, "%s/machine.txt", engine_machine);
+    kv_get(file, "source", source, sizeof source);
+    pthread_mutex_lock(&engine_lock);
+    copy_str(engine_source, sizeof engine_source, source);
+    pthread_mutex_unlock(&engine_lock);
+}
+
+/* The engine follows the machine of the last channel opened with a machine token. */
+static void engine_use_machine(const char *path)
+{
+    if (strcmp(engine_machine, path) == 0) return;
+    copy_str(engine_machine, sizeof engine_machine, path);
+    engine_load_settings();
+}
+
+/* The running processes named Backup; fills pids when given. */
+static int backup_processes(pid_t *pids, int max)
+{
+    DIR *d = opendir("/proc");
+    struct dirent *e;
+    char path[PATH_MAX], stat_line[512];
+    int n = 0;
+    if (!d) return 0;
+    while ((e = readdir(d))) {
+        FILE *f;
+        char *end;
+        if (!isdigit((unsigned char)e->d_name[0])) continue;
+        snprintf(path, sizeof path, "/proc/%s/stat", e->d_name);
+        if (!(f = fopen(path, "r"))) continue;
+        if (fgets(stat_line, sizeof stat_line, f) && strstr(stat_line, "(Backup) ") &&
+            (end = strrchr(stat_line, ')')) && end[2] != 'Z') {
+            if (pids && n < max) pids[n] = atoi(e->d_name);
+            n++;
+        }
+        fclose(f);
+    }
+    closedir(d);
+    return n;
+}
+
+static void engine_set(int step, const char *file)
+{
+    pthread_mutex_lock(&engine_lock);
+    engine_step = step;
+    copy_str(engine_file, sizeof engine_file, file);
+    pthread_mutex_unlock(&engine_lock);
+}
+
+/* Whether the source file differs from its newest version in the folder (or has none). */
+static int is_changed(const char *source, const char *folder, const char *name, long long *newest)
+{
+    entry *e;
+    int n = read_folder(folder, &e), changed = 1;
+    char stored[PATH_MAX];
+    *newest = 0;
+    for (int i = 0; i < n; i++)
+        if (!e[i].dir && strcmp(e[i].name, name) == 0) *newest = e[i].secs;
+    free(e);
+    if (*newest) {
+        FILE *a = fopen(source, "rb"), *b;
+        snprintf(stored, sizeof stored, "%s/%s@%lld", folder, name, *newest);
+        b = fopen(stored, "rb");
+        if (a && b) {
+            int x, y;
+            do { x = fgetc(a); y = fgetc(b); } while (x == y && x != EOF);
+            changed = x != y;
+        }
+        if (a) fclose(a);
+        if (b) fclose(b);
+    }
+    return changed;
+}
+
+typedef struct { char **rel; int count; } file_list;
+
+/* Lists the files below the source folder that are new or changed, by their relative path. */
+static void find_changes(const char *source, const char *volume, const char *rel, file_list *l)
+{
+    struct dirent **names;
+    char path[PATH_MAX], crel[PATH_MAX], folder[PATH_MAX];
+    struct stat st;
+    long long newest;
+    int n;
+    snprintf(path, sizeof path, "%s%s", source, rel);
+    n = scandir(path, &names, NULL, alphasort);
+    for (int i = 0; i < n; i++) {
+        const char *name = names[i]->d_name;
+        snprintf(crel, sizeof crel, "%s/%s", rel, name);
+        snprintf(path, sizeof path, "%s%s", source, crel);
+        snprintf(folder, sizeof folder, "%s%s", volume, rel);
+        if (name[0] != '.' && stat(path, &st) == 0) {
+            if (S_ISDIR(st.st_mode)) {
+                find_changes(source, volume, crel, l);
+            } else if (S_ISREG(st.st_mode) && is_changed(path, folder, name, &newest)) {
+                l->rel = realloc(l->rel, sizeof(char *) * (l->count + 1));
+                l->rel[l->count++] = strdup(crel);
+            }
+        }
+        free(names[i]);
+    }
+    if (n >= 0) free(names);
+}
+
+/* One backup: each new or changed file of the source becomes a new version on volume C. */
+static void *engine_work(void *arg)
+{
+    char source[PATH_MAX], volume[PATH_MAX], from[PATH_MAX], to[PATH_MAX], folder[PATH_MAX];
+    file_list l = {NULL, 0};
+    int cancelled = 0;
+    (void)arg;
+    pthread_mutex_lock(&engine_lock);
+    copy_str(source, sizeof source, engine_source);
+    pthread_mutex_unlock(&engine_lock);
+    snprintf(volume, sizeof volume, "%s/C", engine_machine);
+    engine_set(STEP_SEARCHING, "");
+    if (source[0]) find_changes(source, volume, "", &l);
+    pthread_mutex_lock(&engine_lock);
+    engine_total = l.count;
+    pthread_mutex_unlock(&engine_lock);
+    for (int i = 0; i < l.count; i++) {
+        long long newest, now = time(NULL);
+        snprintf(from, sizeof from, "%s%s", source, l.rel[i]);
+        snprintf(folder, sizeof folder, "%s%s", volume, l.rel[i]);
+        *strrchr(folder, '/') = 0;
+        engine_set(STEP_SENDING_FILE, strrchr(l.rel[i], '/') + 1);
+        make_dirs(folder);
+        is_changed(from, folder, strrchr(l.rel[i], '/') + 1, &newest);
+        snprintf(to, sizeof to, "%s%s@%lld", volume, l.rel[i], now > newest ? now : newest + 1);
+        copy_reporting(from, to, NULL);
+        /* sending takes its time: a second a file, while a cancel is still heard */
+        for (int t = 0; t < 10 && !cancelled; t++) {
+            usleep(100000);
+            pthread_mutex_lock(&engine_lock);
+            cancelled = engine_cancel;
+            pthread_mutex_unlock(&engine_lock);
+        }
+        pthread_mutex_lock(&engine_lock);
+        engine_done++;
+        pthread_mutex_unlock(&engine_lock);
+        if (cancelled) break;
+    }
+    for (int i = 0; i < l.count; i++) free(l.rel[i]);
+    free(l.rel);
+    engine_set(!source[0] ? STEP_NO_FOLDERS : cancelled ? STEP_CANCELLED : STEP_UP_TO_DATE, "");
+    pthread_mutex_lock(&engine_lock);
+    engine_running = 0;
+    pthread_mutex_unlock(&engine_lock);
+    return NULL;
+}
+
+static void engine_join(void)
+{
+    if (engine_joinable) pthread_join(engine_thread, NULL);
+    engine_joinable = 0;
+}
+
+EXPORT unsigned BackupNow(void)
+{
+    int started = 0;
+    if (!engine_machine[0] || !backup_processes(NULL, 0)) return 0;
+    pthread_mutex_lock(&engine_lock);
+    if (!engine_running) {
+        pthread_mutex_unlock(&engine_lock);
+        engine_join();
+        pthread_mutex_lock(&engine_lock);
+        engine_running = 1;
+        engine_cancel = engine_total = engine_done = 0;
+        engine_step = STEP_INITIALIZE;
+        engine_file[0] = 0;
+        started = engine_joinable = pthread_create(&engine_thread, NULL, engine_work, NULL) == 0;
+        if (!started) engine_running = 0;
+    }
+    pthread_mutex_unlock(&engine_lock);
+    return started;
+}
+
+static int engine_is_running(void)
+{
+    int running;
+    pthread_mutex_lock(&engine_lock);
+    running = engine_running;
+    pthread_mutex_unlock(&engine_lock);
+    return running;
+}
+
+EXPORT int IsBackinUpNow(void) { return engine_is_running(); }
+
+EXPORT int IsAnimate(void) { return engine_is_running(); }
+
+/* Cancels a running backup and ends the service program. */
+EXPORT unsigned StopService(void)
+{
+    pid_t pids[64];
+    int n;
+    pthread_mutex_lock(&engine_lock);
+    engine_cancel = 1;
+    pthread_mutex_unlock(&engine_lock);
+    engine_join();
+    n = backup_processes(pids, 64);
+    for (int i = 0; i < n && i < 64; i++) kill(pids[i], SIGTERM);
+    for (int t = 0; t < 50 && backup_processes(NULL, 0); t++) usleep(100000);
+    return backup_processes(NULL, 0) == 0;
+}
+
+EXPORT unsigned SettingsUpdate(void)
+{
+    if (!engine_machine[0]) return 0;
+    engine_load_settings();
+    return 1;
+}
+
+static const char *step_text(int step)
+{
+    switch (step) {
+    case STEP_SENDING_FILE: return "Sending file";
+    case STEP_CANCELLED: return "Backup cancelled by user";
+    case STEP_SEARCHING: return "Searching for changed files";
+    case STEP_INITIALIZE: return "Initializing";
+    case STEP_NO_FOLDERS: return "No folders selected for backup";
+    case STEP_UP_TO_DATE: return "Backup is up to date";
+    default: return "";
+    }
+}
+
+EXPORT void GetCurrentStep(step_callback cb)
+{
+    uint16_t text[128];
+    int step;
+    pthread_mutex_lock(&engine_lock);
+    step = engine_step;
+    pthread_mutex_unlock(&engine_lock);
+    to_utf16(text, 128, step_text(step));
+    if (cb) cb(text, step);
+}
+
+EXPORT void GetProgressStatus(progress_callback cb)
+{
+    uint16_t file[PATH_MAX];
+    int total, done;
+    pthread_mutex_lock(&engine_lock);
+    total = engine_total;
+    done = engine_done;
+    to_utf16(file, PATH_MAX, engine_file);
+    pthread_mutex_unlock(&engine_lock);
+    if (cb) cb(total ? done * 100 / total : 0, total, done, file);
+}
+
+/* The member's status, told by the engine while the service program runs. */
+EXPORT int GetUserStatus(int *status)
+{
+    char file[PATH_MAX];
+    if (!engine_machine[0] || !backup_processes(NULL, 0)) return 0;
+    snprintf(file, sizeof file, "%s/../member.txt", engine_machine);
+    if (kv_num(file, "deleted")) *status = USER_DELETED;
+    else if (kv_num(file, "cancelled")) *status = USER_CANCELED;
+    else if (kv_num(file, "suspended")) *status = USER_SUSPENDED;
+    else *status = USER_OK | USER_AUTHENTICATED | USER_AUTHORIZED_BACKUP | USER_AUTHORIZED_RESTORE;
+    return 1;
+}
+
+static void base64(const char *in, char *out, size_t cap)
+{
+    static const char digits[] = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/";
+    size_t len = strlen(in), n = 0;
+    for (size_t i = 0; i < len && n + 5 < cap; i += 3) {
+        uint32_t v = (unsigned char)in[i] << 16;
+        if (i + 1 < len) v |= (unsigned char)in[i + 1] << 8;
+        if (i + 2 < len) v |= (unsigned char)in[i + 2];
+        out[n++] = digits[(v >> 18) & 63];
+        out[n++] = digits[(v >> 12) & 63];
+        out[n++] = i + 1 < len ? digits[(v >> 6) & 63] : '=';
+        out[n++] = i + 2 < len ? digits[v & 63] : '=';
+    }
+    out[n] = 0;
+}
+
+/* Connects to the proxy and asks it for a tunnel to the remote server (HTTP CONNECT). */
+EXPORT unsigned CheckProxySettings(const char *host, unsigned port, const char *user, const char *pass,
+                                   const char *remote, unsigned remotePort, char *reason, int size)
+{
+    struct addrinfo hints, *addr = NULL;
+    struct timeval timeout = {10, 0};
+    char service[16], request[4096], credentials[1024], encoded[1400], reply[1024];
+    int fd = -1, n = 0, ok = 0;
+    ssize_t got;
+    if (reason && size > 0) reason[0] = 0;
+    memset(&hints, 0, sizeof hints);
+    hints.ai_socktype = SOCK_STREAM;
+    snprintf(service, sizeof service, "%u", port);
+    if (!host || getaddrinfo(host, service, &hints, &addr) != 0) {
+        if (reason) snprintf(reason, size, "Unknown proxy host %s", host ? host : "");
+        return 0;
+    }
+    fd = socket(addr->ai_family, addr->ai_socktype, addr->ai_protocol);
+    if (fd < 0 || connect(fd, addr->ai_addr, addr->ai_addrlen) != 0) {
+        if (reason) snprintf(reason, size, "Unable to connect to proxy %s:%u: %s", host, port, strerror(errno));
+        if (fd >= 0) close(fd);
+        freeaddrinfo(addr);
+        return 0;
+    }
+    freeaddrinfo(addr);
+    setsockopt(fd, SOL_SOCKET, SO_RCVTIMEO, &timeout, sizeof timeout);
+    n = snprintf(request, sizeof request, "CONNECT %s:%u HTTP/1.1\r\nHost: %s:%u\r\n", remote ? remote : "", remotePort, remote ? remote : "", remotePort);
+    if (user && user[0]) {
+        snprintf(credentials, sizeof credentials, "%s:%s", user, pass ? pass : "");
+        base64(credentials, encoded, sizeof encoded);
+        n += snprintf(request + n, sizeof request - n, "Proxy-Authorization: Basic %s\r\n", encoded);
+    }
+    n += snprintf(request + n, sizeof request - n, "\r\n");
+    got = send(fd, request, n, MSG_NOSIGNAL) == n ? recv(fd, reply, sizeof reply - 1, 0) : -1;
+    close(fd);
+    if (got <= 0) {
+        if (reason) snprintf(reason, size, "No answer from proxy %s:%u", host, port);
+        return 0;
+    }
+    reply[got] = 0;
+    reply[strcspn(reply, "\r\n")] = 0;
+    ok = strncmp(reply, "HTTP/1.", 7) == 0 && strncmp(reply + 8, " 200", 4) == 0;
+    if (!ok && reason) snprintf(reason, size, "Proxy refused the tunnel: %s", reply);
+    return ok;
 }
