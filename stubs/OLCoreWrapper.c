@@ -352,6 +352,8 @@ EXPORT void *OpenChannel(const char *server, const char *login, const char *pass
     if (!kv_get(file, "password", stored, sizeof stored) || strcmp(stored, password) != 0) return NULL;
     c = new_channel(server);
     copy_str(c->login, sizeof c->login, login);
+    snprintf(stored, sizeof stored, "%lld", (long long)time(NULL));
+    kv_set(file, "lastlogin", stored);
     if (status) *status = USER_OK | USER_AUTHENTICATED;
     return handle_of(c);
 }
@@ -580,9 +582,10 @@ static int find_version(const channel *c, uint64_t m, uint64_t v, uint64_t f, ui
     return found;
 }
 
-typedef struct { uint64_t machine; uint64_t file_count; uint64_t bytes; } totals;
+typedef void (*version_fn)(long long secs, long long size, void *arg);
 
-static void add_totals(const char *abs, totals *t)
+/* Calls fn for each version stored below a folder. */
+static void each_version(const char *abs, version_fn fn, void *arg)
 {
     entry *e;
     char child[PATH_MAX];
@@ -590,22 +593,38 @@ static void add_totals(const char *abs, totals *t)
     for (int i = 0; i < n; i++) {
         if (e[i].dir) {
             child_rel(abs, e[i].name, child, sizeof child);
-            add_totals(child, t);
+            each_version(child, fn, arg);
         } else {
-            t->file_count++;
-            t->bytes += e[i].size;
+            fn(e[i].secs, e[i].size, arg);
         }
     }
     free(e);
 }
 
+typedef struct { uint64_t file_count; uint64_t bytes; version_fn fn; void *arg; } totals;
+
+static void add_version(long long secs, long long size, void *arg)
+{
+    totals *t = arg;
+    t->file_count++;
+    t->bytes += size;
+    if (t->fn) t->fn(secs, size, t->arg);
+}
+
+/* Adds up the versions of a machine, handing each to the totals' own fn too. */
+static int add_machine_totals(const char *server, const char *login, const char *machine, void *arg)
+{
+    volume vols[26];
+    int n = list_volumes(server, login, machine, vols, 26);
+    for (int i = 0; i < n; i++) each_version(vols[i].abs, add_version, arg);
+    return 0;
+}
+
 static void put_machine(buf *b, const char *server, const char *login, const char *machine, int ex)
 {
     char file[PATH_MAX], value[KEYMAX];
-    volume vols[26];
-    totals t = {0, 0, 0};
-    int n = list_volumes(server, login, machine, vols, 26);
-    for (int i = 0; i < n; i++) add_totals(vols[i].abs, &t);
+    totals t = {0, 0, NULL, NULL};
+    add_machine_totals(server, login, machine, &t);
     machine_file(server, login, machine, file, sizeof file);
     putstr(b, machine);
     put64(b, machine_id(login, machine));
@@ -1055,6 +1074,8 @@ static void engine_join(void)
 EXPORT unsigned BackupNow(void)
 {
     int started = 0;
+    /* a service program just started gets a moment to come up */
+    for (int t = 0; t < 20 && !backup_processes(NULL, 0); t++) usleep(100000);
     if (!engine_machine[0] || !backup_processes(NULL, 0)) return 0;
     pthread_mutex_lock(&engine_lock);
     if (!engine_running) {
@@ -1216,4 +1237,554 @@ EXPORT unsigned CheckProxySettings(const char *host, unsigned port, const char *
     ok = strncmp(reply, "HTTP/1.", 7) == 0 && strncmp(reply + 8, " 200", 4) == 0;
     if (!ok && reason) snprintf(reason, size, "Proxy refused the tunnel: %s", reply);
     return ok;
+}
+
+/* ---------- accounts and members ---------- */
+
+enum { REASON_AVAILABLE = 1, REASON_TAKEN = 3, CREATE_BADFORMED = 1, CREATE_USERNAME_TAKEN = 4 };
+
+static void fresh_token(char *out, size_t cap)
+{
+    unsigned char bytes[16] = {0};
+    FILE *f = fopen("/dev/urandom", "rb");
+    size_t n = 0;
+    if (f) { n = fread(bytes, 1, sizeof bytes, f); fclose(f); }
+    for (size_t i = 0; i < sizeof bytes && 2 * i + 2 < cap; i++)
+        snprintf(out + 2 * i, 3, "%02x", i < n ? bytes[i] : (unsigned)rand() & 0xFF);
+}
+
+static int valid_name(const char *name)
+{
+    return name && name[0] && name[0] != '.' && !strchr(name, '/');
+}
+
+static int name_taken(const char *server, const char *login)
+{
+    char file[PATH_MAX];
+    snprintf(file, sizeof file, "%s/%s/member.txt", server, login);
+    return access(file, F_OK) == 0;
+}
+
+EXPORT unsigned CheckUsername(void *h, const char *username, unsigned *reason)
+{
+    channel *c = get_channel(h, 0);
+    *reason = 0;
+    if (!c || !valid_name(username)) return 0;
+    *reason = name_taken(c->server, username) ? REASON_TAKEN : REASON_AVAILABLE;
+    return 1;
+}
+
+/* Writes a machine of the member, named by its service tag, with a fresh token. */
+static void new_machine(const char *server, const char *login, const char *serviceTag, char *token, size_t cap)
+{
+    char dir[PATH_MAX], file[PATH_MAX], now[32];
+    snprintf(dir, sizeof dir, "%s/%s/%s", server, login, valid_name(serviceTag) ? serviceTag : "MACHINE");
+    make_dirs(dir);
+    snprintf(file, sizeof file, "%s/machine.txt", dir);
+    fresh_token(token, cap);
+    snprintf(now, sizeof now, "%lld", (long long)time(NULL));
+    kv_set(file, "auth", token);
+    kv_set(file, "servicetag", serviceTag);
+    kv_set(file, "created", now);
+}
+
+/* Writes a new member with a fresh member token; fills the tokens. */
+static int new_member(const char *server, const char *login, const char *password, const char *email,
+                      const char *language, const char *country, const char *serviceTag,
+                      char *memberToken, char *machineToken, size_t cap)
+{
+    char dir[PATH_MAX], file[PATH_MAX], now[32];
+    snprintf(dir, sizeof dir, "%s/%s", server, login);
+    make_dirs(dir);
+    snprintf(file, sizeof file, "%s/member.txt", dir);
+    snprintf(now, sizeof now, "%lld", (long long)time(NULL));
+    fresh_token(memberToken, cap);
+    kv_set(file, "password", password);
+    kv_set(file, "email", email);
+    kv_set(file, "language", language);
+    kv_set(file, "country", country);
+    kv_set(file, "joined", now);
+    kv_set(file, "memberauth", memberToken);
+    new_machine(server, login, serviceTag, machineToken, cap);
+    return 1;
+}
+
+EXPORT unsigned CreateAccount(void *h, int64_t appid, const char *customernumber, const char *username, const char *password,
+                              const char *email, const char *country, const char *brand, const char *sku, const char *mod,
+                              unsigned autorenew, const char *language, const char *firstname, const char *lastname,
+                              const char *accountname, const char *homenumber, const char *businessphone, const char *cellphone,
+                              const char *address1, const char *address2, const char *city, const char *state, const char *postal,
+                              const char *lob, const char *servicetag, const char *licensekey, const char *referenceID,
+                              char *memberauth, char *machineAuth, uint64_t *reason)
+{
+    channel *c = get_channel(h, 0);
+    char file[PATH_MAX], value[32];
+    (void)appid; (void)brand; (void)sku; (void)mod; (void)businessphone; (void)cellphone; (void)lob; (void)licensekey; (void)referenceID;
+    *reason = CREATE_BADFORMED;
+    if (!c || !valid_name(username) || !password || !password[0]) return 0;
+    *reason = CREATE_USERNAME_TAKEN;
+    if (name_taken(c->server, username)) return 0;
+    new_member(c->server, username, password, email, language, country, servicetag, memberauth, machineAuth, 1024);
+    snprintf(file, sizeof file, "%s/%s/member.txt", c->server, username);
+    snprintf(value, sizeof value, "%u", autorenew);
+    kv_set(file, "autorenew", value);
+    kv_set(file, "firstname", firstname);
+    kv_set(file, "lastname", lastname);
+    kv_set(file, "phone", homenumber);
+    kv_set(file, "accountname", accountname);
+    kv_set(file, "address1", address1);
+    kv_set(file, "address2", address2);
+    kv_set(file, "city", city);
+    kv_set(file, "province", state);
+    kv_set(file, "postal", postal);
+    kv_set(file, "accountphone", customernumber);
+    *reason = 0;
+    return 1;
+}
+
+/* A trial: size in GB and duration in days; the machine token comes back in authkey. */
+EXPORT int CreateTrialCloudAccount(void *h, int64_t appid, const char *servicetag, const char *username, const char *password,
+                                   const char *email, const char *language, const char *country, unsigned size,
+                                   unsigned duration, unsigned flags, uint16_t *authkey, int *reason)
+{
+    channel *c = get_channel(h, 0);
+    char file[PATH_MAX], member[64], machine[64], value[32];
+    (void)appid; (void)flags;
+    *reason = CREATE_BADFORMED;
+    if (!c || !valid_name(username) || !password || !password[0]) return 0;
+    *reason = CREATE_USERNAME_TAKEN;
+    if (name_taken(c->server, username)) return 0;
+    new_member(c->server, username, password, email, language, country, servicetag, member, machine, sizeof member);
+    snprintf(file, sizeof file, "%s/%s/member.txt", c->server, username);
+    kv_set(file, "trial", "1");
+    snprintf(value, sizeof value, "%llu", (unsigned long long)size << 30);
+    kv_set(file, "quota", value);
+    snprintf(value, sizeof value, "%lld", (long long)time(NULL) + 86400LL * duration);
+    kv_set(file, "expiry", value);
+    to_utf16(authkey, 1024, machine);
+    *reason = 0;
+    return 1;
+}
+
+EXPORT int MachineHasAlreadyACloudAccount(void *h, const char *servicetag, int *found, int *reason)
+{
+    channel *c = get_channel(h, 0);
+    machine_query q;
+    *found = 0;
+    *reason = 0;
+    if (!c || !servicetag) return 0;
+    *found = find_machine_anywhere(c->server, "servicetag", servicetag, &q);
+    return 1;
+}
+
+/* The trial is offered to a machine that has no cloud account yet. */
+EXPORT int ShowTrialCloudAccountPopup(void *h, int64_t appid, const char *servicetag, int *reason)
+{
+    int found = 0;
+    (void)appid;
+    if (!MachineHasAlreadyACloudAccount(h, servicetag, &found, reason)) return 0;
+    *reason = found ? 2 : 1;
+    return 1;
+}
+
+/* The member's token, made on first use. */
+static int member_token(const channel *c, char *out, size_t cap)
+{
+    char file[PATH_MAX];
+    member_file(c, file, sizeof file);
+    if (kv_get(file, "memberauth", out, cap) && out[0]) return 1;
+    fresh_token(out, cap);
+    return kv_set(file, "memberauth", out);
+}
+
+EXPORT unsigned GetMemberAuth(void *h, char *memberauth)
+{
+    channel *c = get_channel(h, 1);
+    memberauth[0] = 0;
+    return c && member_token(c, memberauth, 1024);
+}
+
+/* The token of the member's machine with the service tag; a new machine when there is none. */
+EXPORT unsigned CreateMachineAuth(void *h, const char *memberauth, const char *serviceTag, char *machineauth)
+{
+    channel *c = get_channel(h, 1);
+    char token[KEYMAX], file[PATH_MAX];
+    machine_query q;
+    machineauth[0] = 0;
+    if (!c || !memberauth || !member_token(c, token, sizeof token) || strcmp(token, memberauth) != 0 || !valid_name(serviceTag)) return 0;
+    if (!find_machine_by_key(c->server, c->login, "servicetag", serviceTag, &q)) {
+        new_machine(c->server, c->login, serviceTag, machineauth, 1024);
+        return 1;
+    }
+    machine_file(c->server, c->login, q.machine, file, sizeof file);
+    return kv_get(file, "auth", machineauth, 1024);
+}
+
+EXPORT unsigned CreateMachineAuthEx(void *h, const char *memberauth, const char *serviceTag, char *machineauth)
+{
+    return CreateMachineAuth(h, memberauth, serviceTag, machineauth);
+}
+
+EXPORT int UpdateUsernamePassword(void *h, const char *memberauth, const char *username, const char *password, int *reason)
+{
+    channel *c = get_channel(h, 1);
+    char token[KEYMAX], from[PATH_MAX], to[PATH_MAX], file[PATH_MAX];
+    *reason = 1;
+    if (!c || !memberauth || !member_token(c, token, sizeof token) || strcmp(token, memberauth) != 0 || !valid_name(username) || !password) return 0;
+    *reason = REASON_TAKEN;
+    if (strcmp(username, c->login) != 0 && name_taken(c->server, username)) return 0;
+    snprintf(from, sizeof from, "%s/%s", c->server, c->login);
+    snprintf(to, sizeof to, "%s/%s", c->server, username);
+    if (strcmp(from, to) != 0 && rename(from, to) != 0) return 0;
+    copy_str(c->login, sizeof c->login, username);
+    snprintf(file, sizeof file, "%s/member.txt", to);
+    kv_set(file, "password", password);
+    *reason = 0;
+    return 1;
+}
+
+/* The member's bucket: quota and expiry from member.txt, used bytes from the stored versions. */
+EXPORT unsigned GetMachineBucketDetails(void *h, const uint16_t *machineAuth, uint64_t *quota, uint64_t *used, uint64_t *expirygmt,
+                                        int *autorenew, int *posapos, int *suspendbackup, int *suspendmember, int *suspendaccount,
+                                        uint16_t *expiry, int size, uint16_t *purchaseId, uint16_t *subscriptionId, int *isMigrated)
+{
+    channel *c = get_channel(h, 1);
+    char auth[KEYMAX], file[PATH_MAX], value[KEYMAX];
+    machine_query q;
+    totals t = {0, 0, NULL, NULL};
+    time_t when;
+    if (!c) return 0;
+    from_utf16(machineAuth, auth, sizeof auth);
+    if (!find_machine_by_key(c->server, c->login, "auth", auth, &q)) return 0;
+    member_file(c, file, sizeof file);
+    each_machine(c->server, c->login, add_machine_totals, &t);
+    *quota = kv_num(file, "quota");
+    *used = t.bytes;
+    when = (time_t)kv_num(file, "expiry");
+    *expirygmt = when;
+    value[0] = 0;
+    if (when) strftime(value, sizeof value, "%Y-%m-%d %H:%M:%S", gmtime(&when));
+    to_utf16(expiry, size, value);
+    *autorenew = (int)kv_num(file, "autorenew");
+    *posapos = 0;
+    *suspendbackup = (int)kv_num(file, "suspended");
+    *suspendmember = (int)kv_num(file, "cancelled");
+    *suspendaccount = (int)kv_num(file, "deleted");
+    kv_get(file, "purchaseid", value, sizeof value);
+    to_utf16(purchaseId, 1024, value);
+    kv_get(file, "subscriptionid", value, sizeof value);
+    to_utf16(subscriptionId, 1024, value);
+    *isMigrated = (int)kv_num(file, "migrated");
+    return 1;
+}
+
+typedef struct { long long day; uint64_t count, size; } day_stats;
+typedef struct { day_stats *days; int count; long long newest; } member_stats;
+
+static void add_to_day(long long secs, long long size, void *arg)
+{
+    member_stats *m = arg;
+    long long day = secs - secs % 86400;
+    int i = 0;
+    while (i < m->count && m->days[i].day != day) i++;
+    if (i == m->count) {
+        m->days = realloc(m->days, sizeof(day_stats) * ++m->count);
+        m->days[i].day = day;
+        m->days[i].count = m->days[i].size = 0;
+    }
+    m->days[i].count++;
+    m->days[i].size += size;
+    if (secs > m->newest) m->newest = secs;
+}
+
+static int day_order(const void *a, const void *b)
+{
+    const day_stats *x = a, *y = b;
+    return (x->day > y->day) - (x->day < y->day);
+}
+
+/* Last login, last backup, then one record a day on which versions were stored. */
+EXPORT void *GetMemberStats(void *h, uint32_t *count, uint32_t *len)
+{
+    channel *c = get_channel(h, 1);
+    member_stats m = {NULL, 0, 0};
+    totals t = {0, 0, add_to_day, &m};
+    char file[PATH_MAX];
+    buf b = {0};
+    *count = *len = 0;
+    if (!c) return NULL;
+    each_machine(c->server, c->login, add_machine_totals, &t);
+    qsort(m.days, m.count, sizeof(day_stats), day_order);
+    member_file(c, file, sizeof file);
+    put32(&b, 0);
+    put64(&b, kv_get(file, "lastlogin", NULL, 0) ? kv_num(file, "lastlogin") : -1);
+    put64(&b, m.newest ? m.newest : -1);
+    put32(&b, m.count);
+    for (int i = 0; i < m.count; i++) {
+        put64(&b, m.days[i].day);
+        put64(&b, m.days[i].count);
+        put64(&b, m.days[i].size);
+    }
+    free(m.days);
+    *count = m.count;
+    *len = (uint32_t)b.n;
+    return b.p;
+}
+
+EXPORT int GetMemberExtendedInformation(void *h, char *username, char *email, char *language, char *firstname, char *lastname,
+                                        char *phone, uint64_t *joindate, uint64_t *lastlogin, unsigned *suspended,
+                                        unsigned *cancelled, unsigned *deleted, unsigned *activated, unsigned *corpAdmin,
+                                        unsigned *billingContract)
+{
+    channel *c = get_channel(h, 1);
+    char file[PATH_MAX];
+    if (!c) return 0;
+    member_file(c, file, sizeof file);
+    copy_str(username, 1024, c->login);
+    kv_get(file, "email", email, 1024);
+    kv_get(file, "language", language, 1024);
+    kv_get(file, "firstname", firstname, 1024);
+    kv_get(file, "lastname", lastname, 1024);
+    kv_get(file, "phone", phone, 1024);
+    *joindate = kv_get(file, "joined", NULL, 0) ? (uint64_t)kv_num(file, "joined") : UINT64_MAX;
+    *lastlogin = kv_get(file, "lastlogin", NULL, 0) ? (uint64_t)kv_num(file, "lastlogin") : UINT64_MAX;
+    *suspended = kv_num(file, "suspended");
+    *cancelled = kv_num(file, "cancelled");
+    *deleted = kv_num(file, "deleted");
+    *activated = kv_num(file, "activated");
+    *corpAdmin = kv_num(file, "corpadmin");
+    *billingContract = kv_num(file, "billingcontract");
+    return 1;
+}
+
+/* Updates the member's own details; the login and password must be the member's. */
+EXPORT int UpdateMemberExtendedInfo(void *h, const char *username, const char *password, const char *email, const char *language,
+                                    const char *firstname, const char *lastname, const char *phone)
+{
+    channel *c = get_channel(h, 1);
+    char file[PATH_MAX], stored[KEYMAX];
+    if (!c || !username || !password) return 0;
+    member_file(c, file, sizeof file);
+    if (strcmp(username, c->login) != 0 || !kv_get(file, "password", stored, sizeof stored) || strcmp(stored, password) != 0) return 0;
+    kv_set(file, "email", email);
+    kv_set(file, "language", language);
+    kv_set(file, "firstname", firstname);
+    kv_set(file, "lastname", lastname);
+    kv_set(file, "phone", phone);
+    return 1;
+}
+
+static const char *account_keys[] = {"accountname", "address1", "address2", "city", "province", "postal", "country", "accountphone"};
+
+EXPORT int GetAccountInformation(void *h, char *name, char *address1, char *address2, char *city, char *province,
+                                 char *postal, char *country, char *phone)
+{
+    channel *c = get_channel(h, 1);
+    char *out[] = {name, address1, address2, city, province, postal, country, phone};
+    char file[PATH_MAX];
+    if (!c) return 0;
+    member_file(c, file, sizeof file);
+    for (int i = 0; i < 8; i++) kv_get(file, account_keys[i], out[i], 1024);
+    return 1;
+}
+
+EXPORT int UpdateAccountInformation(void *h, const char *name, const char *address1, const char *address2, const char *city,
+                                    const char *province, const char *postal, const char *country, const char *phone)
+{
+    channel *c = get_channel(h, 1);
+    const char *in[] = {name, address1, address2, city, province, postal, country, phone};
+    char file[PATH_MAX];
+    if (!c) return 0;
+    member_file(c, file, sizeof file);
+    for (int i = 0; i < 8; i++) kv_set(file, account_keys[i], in[i]);
+    return 1;
+}
+
+/* The server's state comes from the optional <server>/server.txt (maintenance=1, webportal=0). */
+EXPORT int VerifyServer(void *h, uint16_t *dataserver, int *maintenance)
+{
+    channel *c = get_channel(h, 0);
+    char file[PATH_MAX], value[KEYMAX];
+    if (!c) return 0;
+    snprintf(file, sizeof file, "%s/server.txt", c->server);
+    *maintenance = (int)kv_num(file, "maintenance");
+    if (!kv_get(file, "dataserver", value, sizeof value)) copy_str(value, sizeof value, c->server);
+    to_utf16(dataserver, 1024, value);
+    return 1;
+}
+
+EXPORT int WebPortalIsEnabled(void *h, int *enabled)
+{
+    channel *c = get_channel(h, 0);
+    char file[PATH_MAX];
+    if (!c) return 0;
+    snprintf(file, sizeof file, "%s/server.txt", c->server);
+    *enabled = !kv_get(file, "webportal", NULL, 0) || kv_num(file, "webportal") != 0;
+    return 1;
+}
+
+/* The reasons of <server>/reasons.txt, one title a line, numbered from 1. Each record is laid
+   out as GetCancellationReasons reads it: the title, the id (8 bytes), the id again as the code
+   sent back on cancel, then empty reserved fields. */
+EXPORT void *CancellationReasons(void *h, const char *language, int flags, uint32_t *count, uint32_t *len, int *reason)
+{
+    channel *c = get_channel(h, 0);
+    char file[PATH_MAX], line[KEYMAX];
+    buf b = {0};
+    uint32_t n = 0;
+    FILE *f;
+    (void)language; (void)flags;
+    *count = *len = 0;
+    *reason = 1;
+    if (!c) return NULL;
+    snprintf(file, sizeof file, "%s/reasons.txt", c->server);
+    if (!(f = fopen(file, "r"))) return NULL;
+    put32(&b, 0);
+    put64(&b, 0);
+    while (fgets(line, sizeof line, f)) {
+        line[strcspn(line, "\r\n")] = 0;
+        if (!line[0]) continue;
+        n++;
+        putstr(&b, line);
+        put64(&b, n);
+        put32(&b, n);
+        for (int i = 0; i < 4; i++) put64(&b, 0);
+        put32(&b, 0);
+        put32(&b, 0);
+    }
+    fclose(f);
+    *reason = n ? 0 : 1;
+    return finish(&b, n, count, len);
+}
+
+/* Cancels the subscription of a machine of the member, by its service tag. */
+EXPORT int CancelAccount(void *h, const char *servicetag, int reason, int *confirmcode)
+{
+    channel *c = get_channel(h, 1);
+    char file[PATH_MAX], value[32];
+    machine_query q;
+    *confirmcode = 0;
+    if (!c || !find_machine_by_key(c->server, c->login, "servicetag", servicetag, &q)) return 0;
+    member_file(c, file, sizeof file);
+    snprintf(value, sizeof value, "%d", reason);
+    kv_set(file, "cancelled", "1");
+    kv_set(file, "cancelreason", value);
+    *confirmcode = (int)path_id(c->login);
+    return 1;
+}
+
+EXPORT int DeleteMember(void *h, const char *username)
+{
+    channel *c = get_channel(h, 1);
+    char file[PATH_MAX];
+    if (!c || !username || strcmp(username, c->login) != 0) return 0;
+    member_file(c, file, sizeof file);
+    return kv_set(file, "deleted", "1");
+}
+
+/* Finds the member whose member token is given; fills its member.txt path. */
+static int member_of_token(const char *server, const char *token, char *file)
+{
+    struct dirent **names;
+    char value[KEYMAX];
+    int n = scandir(server, &names, NULL, alphasort), found = 0;
+    for (int i = 0; i < n; i++) {
+        if (!found && token && token[0] && names[i]->d_name[0] != '.') {
+            snprintf(file, PATH_MAX, "%s/%s/member.txt", server, names[i]->d_name);
+            found = kv_get(file, "memberauth", value, sizeof value) && strcmp(value, token) == 0;
+        }
+        free(names[i]);
+    }
+    if (n >= 0) free(names);
+    return found;
+}
+
+static void sec_key(const char *bu, const char *user, char *out, size_t cap)
+{
+    snprintf(out, cap, "sec.%s.%s", bu ? bu : "", user ? user : "");
+}
+
+/* SEC parameters are kept per business unit and user in the member of the session token,
+   one name=value each. */
+EXPORT unsigned GetParameters(void *h, const char *token, const char *bu, const char *user,
+                              uint16_t *parameter, int parameterSize, uint16_t *value, int valueSize)
+{
+    channel *c = get_channel(h, 0);
+    char file[PATH_MAX], key[KEYMAX], stored[KEYMAX], *eq;
+    if (!c || !member_of_token(c->server, token, file)) return 0;
+    sec_key(bu, user, key, sizeof key);
+    if (!kv_get(file, key, stored, sizeof stored) || !(eq = strchr(stored, '='))) return 0;
+    *eq = 0;
+    to_utf16(parameter, parameterSize, stored);
+    to_utf16(value, valueSize, eq + 1);
+    return 1;
+}
+
+EXPORT unsigned SetParameters(void *h, const char *token, const char *bu, const char *user, const char *parameter,
+                              uint16_t *failed, int failedSize)
+{
+    channel *c = get_channel(h, 0);
+    char file[PATH_MAX], key[KEYMAX];
+    if (!c || !parameter || !member_of_token(c->server, token, file)) return 0;
+    if (!strchr(parameter, '=') || parameter[0] == '=') {
+        to_utf16(failed, failedSize, parameter);
+        return 1;
+    }
+    to_utf16(failed, failedSize, "");
+    sec_key(bu, user, key, sizeof key);
+    return kv_set(file, key, parameter);
+}
+
+/* ---------- licence and billing: refused, whatever is asked ---------- */
+
+EXPORT int GetMachineLicense(void *h, const char *servicetag, const char *key1, const char *email, uint16_t *authkey, int *reason)
+{
+    (void)h; (void)servicetag; (void)key1; (void)email;
+    if (authkey) authkey[0] = 0;
+    *reason = 1;
+    return 0;
+}
+
+EXPORT unsigned UpdateLicenceKey(void *h, const char *servicetag, const char *key, int *reason)
+{
+    (void)h; (void)servicetag; (void)key;
+    *reason = 1;
+    return 0;
+}
+
+EXPORT unsigned CheckMemberMachineLicense(void *h, const char *servicetag, char *machineAuth, int *found, int *reason)
+{
+    (void)h; (void)servicetag;
+    if (machineAuth) machineAuth[0] = 0;
+    *found = 0;
+    *reason = 1;
+    return 0;
+}
+
+EXPORT int MigrateLicense(void *h, const char *servicetag, const char *machineauth, const char *oldmachineauth, const char *licence)
+{
+    (void)h; (void)servicetag; (void)machineauth; (void)oldmachineauth; (void)licence;
+    return 0;
+}
+
+EXPORT int SetMachinePlanEx(void *h, const char *servicetag, const char *sku, const char *license, const char *activation,
+                            int upgrade, int autoextend)
+{
+    (void)h; (void)servicetag; (void)sku; (void)license; (void)activation; (void)upgrade; (void)autoextend;
+    return 0;
+}
+
+/* Billing: the stand-in answers unpaid. */
+EXPORT int Purchase(void *h, const char *servicetag, const char *productcode, const char *sku, const char *country,
+                    const char *state, const char *cardnumber, const char *expiry, const char *crc, int64_t price, int *reason)
+{
+    (void)h; (void)servicetag; (void)productcode; (void)sku; (void)country; (void)state; (void)cardnumber; (void)expiry; (void)crc; (void)price;
+    *reason = 1;
+    return 0;
+}
+
+EXPORT int Upgrade(void *h, const char *servicetag, const char *productcode, const char *sku, const char *country,
+                   const char *state, const char *cardnumber, const char *expiry, const char *crc, int64_t price, int *reason)
+{
+    return Purchase(h, servicetag, productcode, sku, country, state, cardnumber, expiry, crc, price, reason);
 }
