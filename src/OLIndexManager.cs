@@ -423,8 +423,8 @@ namespace ZaldeNix
                 WorkContext.Instance.LogMgr.WriteLog("Online Get Volumes has failed !" + e.Message + "Stack " + e.StackTrace, LogLevel.Error);
             }
 
-            // A query that is not an OLBackupIndexFileSearchQuery is passed on as null.
-            IEnumerable<IFile> foundFiles = coreMapper.Search(query as OLBackupIndexFileSearchQuery, cacheMachines, cacheVolumes);
+            // A query that is not an OLBackupIndexFileSearchQuery is copied into one.
+            IEnumerable<IFile> foundFiles = coreMapper.Search(query as OLBackupIndexFileSearchQuery ?? (query == null ? null : OLBackupIndexFileSearchQuery.CopyFrom(query)), cacheMachines, cacheVolumes);
 
             return foundFiles;
         }

@@ -185,7 +185,7 @@ namespace ZaldeNix.Tests
         [Fact]
         public void SearchFindsFilesByNameWithTheirFolders()
         {
-            var found = Open().Search(new OLBackupIndexFileSearchQuery { FileNameConstraint = "REPORT" }).ToList();
+            var found = Open().Search(new BackupIndexFileSearchQuery { FileNameConstraint = "REPORT" }).ToList();
             var report = Assert.Single(found);
             Assert.Equal("report.txt", report.Name);
             Assert.Equal("C:\\Docs", report.ParentFolder.FullPath);
