@@ -276,15 +276,10 @@ static int each_machine(const char *server, const char *login, machine_fn fn, vo
     return r;
 }
 
-static void machine_rel(const char *login, const char *machine, char *out, size_t cap)
-{
-    snprintf(out, cap, "%s/%s", login, machine);
-}
-
 static uint64_t machine_id(const char *login, const char *machine)
 {
     char rel[PATH_MAX];
-    machine_rel(login, machine, rel, sizeof rel);
+    snprintf(rel, sizeof rel, "%s/%s", login, machine);
     return path_id(rel);
 }
 
@@ -988,7 +983,7 @@ static int is_changed(const char *source, const char *folder, const char *name, 
     return changed;
 }
 
-typedef struct { char **rel; int count; } file_list;
+typedef struct { char **rel; long long *newest; int count; } file_list;
 
 /* Lists the files below the source folder that are new or changed, by their relative path. */
 static void find_changes(const char *source, const char *volume, const char *rel, file_list *l)
@@ -1010,6 +1005,8 @@ static void find_changes(const char *source, const char *volume, const char *rel
                 find_changes(source, volume, crel, l);
             } else if (S_ISREG(st.st_mode) && is_changed(path, folder, name, &newest)) {
                 l->rel = realloc(l->rel, sizeof(char *) * (l->count + 1));
+                l->newest = realloc(l->newest, sizeof(long long) * (l->count + 1));
+                l->newest[l->count] = newest;
                 l->rel[l->count++] = strdup(crel);
             }
         }
@@ -1022,7 +1019,7 @@ static void find_changes(const char *source, const char *volume, const char *rel
 static void *engine_work(void *arg)
 {
     char source[PATH_MAX], volume[PATH_MAX], from[PATH_MAX], to[PATH_MAX], folder[PATH_MAX];
-    file_list l = {NULL, 0};
+    file_list l = {NULL, NULL, 0};
     int cancelled = 0;
     (void)arg;
     pthread_mutex_lock(&engine_lock);
@@ -1035,14 +1032,13 @@ static void *engine_work(void *arg)
     engine_total = l.count;
     pthread_mutex_unlock(&engine_lock);
     for (int i = 0; i < l.count; i++) {
-        long long newest, now = time(NULL);
+        long long now = time(NULL);
         snprintf(from, sizeof from, "%s%s", source, l.rel[i]);
         snprintf(folder, sizeof folder, "%s%s", volume, l.rel[i]);
         *strrchr(folder, '/') = 0;
         engine_set(STEP_SENDING_FILE, strrchr(l.rel[i], '/') + 1);
         make_dirs(folder);
-        is_changed(from, folder, strrchr(l.rel[i], '/') + 1, &newest);
-        snprintf(to, sizeof to, "%s%s@%lld", volume, l.rel[i], now > newest ? now : newest + 1);
+        snprintf(to, sizeof to, "%s%s@%lld", volume, l.rel[i], now > l.newest[i] ? now : l.newest[i] + 1);
         copy_reporting(from, to, NULL);
         /* sending takes its time: a second a file, while a cancel is still heard */
         for (int t = 0; t < 10 && !cancelled; t++) {
@@ -1058,6 +1054,7 @@ static void *engine_work(void *arg)
     }
     for (int i = 0; i < l.count; i++) free(l.rel[i]);
     free(l.rel);
+    free(l.newest);
     engine_set(!source[0] ? STEP_NO_FOLDERS : cancelled ? STEP_CANCELLED : STEP_UP_TO_DATE, "");
     pthread_mutex_lock(&engine_lock);
     engine_running = 0;
@@ -1288,6 +1285,8 @@ static void new_machine(const char *server, const char *login, const char *servi
     kv_set(file, "created", now);
 }
 
+static const char *account_keys[] = {"accountname", "address1", "address2", "city", "province", "postal", "country", "accountphone"};
+
 /* Writes a new member with a fresh member token; fills the tokens. */
 static int new_member(const char *server, const char *login, const char *password, const char *email,
                       const char *language, const char *country, const char *serviceTag,
@@ -1318,6 +1317,7 @@ EXPORT unsigned CreateAccount(void *h, int64_t appid, const char *customernumber
                               char *memberauth, char *machineAuth, uint64_t *reason)
 {
     channel *c = get_channel(h, 0);
+    const char *account[] = {accountname, address1, address2, city, state, postal, country, customernumber};
     char file[PATH_MAX], value[32];
     (void)appid; (void)brand; (void)sku; (void)mod; (void)businessphone; (void)cellphone; (void)lob; (void)licensekey; (void)referenceID;
     *reason = CREATE_BADFORMED;
@@ -1331,13 +1331,7 @@ EXPORT unsigned CreateAccount(void *h, int64_t appid, const char *customernumber
     kv_set(file, "firstname", firstname);
     kv_set(file, "lastname", lastname);
     kv_set(file, "phone", homenumber);
-    kv_set(file, "accountname", accountname);
-    kv_set(file, "address1", address1);
-    kv_set(file, "address2", address2);
-    kv_set(file, "city", city);
-    kv_set(file, "province", state);
-    kv_set(file, "postal", postal);
-    kv_set(file, "accountphone", customernumber);
+    for (int i = 0; i < 8; i++) kv_set(file, account_keys[i], account[i]);
     *reason = 0;
     return 1;
 }
@@ -1573,8 +1567,6 @@ EXPORT int UpdateMemberExtendedInfo(void *h, const char *username, const char *p
     kv_set(file, "phone", phone);
     return 1;
 }
-
-static const char *account_keys[] = {"accountname", "address1", "address2", "city", "province", "postal", "country", "accountphone"};
 
 EXPORT int GetAccountInformation(void *h, char *name, char *address1, char *address2, char *city, char *province,
                                  char *postal, char *country, char *phone)
