@@ -913,9 +913,8 @@ namespace ZaldeNix
                 doForce = !oldAccount.LoadOffLineMemberBucketInformation() ? true : doForce;
 
                 // The cache is fresh while now is within OLCacheTime seconds of the last update.
-                // Example: last update 10:00:00 with 30 s gives time 10:00:30; at 10:00:20 the gap
-                // is 10 s, so the cache is used; at 10:01:10 the gap is 40 s, so the data is
-                // fetched online.
+                // Example: last update 10:00:00 with 30 s; at 10:00:20 the gap is 20 s, so the
+                // cache is used; at 10:00:40 the gap is 40 s, so the data is fetched online.
                 var time = DateTime.Now;
                 // This starts equal to doForce, but it is only read together with !doForce, so on
                 // the forced path its value never matters.
@@ -927,7 +926,7 @@ namespace ZaldeNix
                         // With no stored update time, time stays at now, the gap is about zero and
                         // the cache counts as fresh.
                         if (oldAccount.LastUpdateInformation.HasValue)
-                            time = oldAccount.LastUpdateInformation.Value.AddSeconds(GetOfflineCacheTime());
+                            time = oldAccount.LastUpdateInformation.Value;
 
                         var cacheTime = GetOfflineCacheTime();
                         var diffTime = (time - DateTime.Now).TotalSeconds;
@@ -1196,7 +1195,7 @@ namespace ZaldeNix
 
                         if (errorDeleteList != null && errorDeleteList.Count > 0)
                         {
-                            NotifyDeleteEnd(errorDeleteFileAndFolderList, DeleteReasonCodeError.Error_DeleteFiles);
+                            NotifyDeleteEnd(new List<object>(errorDeleteList), DeleteReasonCodeError.Error_DeleteFiles);
                         }
                         else
                         {

@@ -1271,11 +1271,15 @@ EXPORT unsigned CheckUsername(void *h, const char *username, unsigned *reason)
     return 1;
 }
 
-/* Writes a machine of the member, named by its service tag, with a fresh token. */
+/* Writes a new machine of the member, named by its service tag, with a fresh token; when a
+   machine folder already has that name, the new one takes the first free name <tag>-2, <tag>-3... */
 static void new_machine(const char *server, const char *login, const char *serviceTag, char *token, size_t cap)
 {
     char dir[PATH_MAX], file[PATH_MAX], now[32];
-    snprintf(dir, sizeof dir, "%s/%s/%s", server, login, valid_name(serviceTag) ? serviceTag : "MACHINE");
+    const char *name = valid_name(serviceTag) ? serviceTag : "MACHINE";
+    snprintf(dir, sizeof dir, "%s/%s/%s", server, login, name);
+    for (int n = 2; is_dir(dir); n++)
+        snprintf(dir, sizeof dir, "%s/%s/%s-%d", server, login, name, n);
     make_dirs(dir);
     snprintf(file, sizeof file, "%s/machine.txt", dir);
     fresh_token(token, cap);

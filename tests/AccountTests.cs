@@ -147,14 +147,14 @@ namespace ZaldeNix.Tests
         [Fact]
         public void RefreshUsesAFreshCacheAndFallsBackOfflineWithoutAChannel()
         {
-            var cached = new OLAccount { MemberQuotaBytes = 42, LastUpdateInformation = DateTime.Now };
+            WorkContext.Instance.ContextSettings["OLCacheTime"] = "2";
+            var cached = new OLAccount { MemberQuotaBytes = 42, LastUpdateInformation = DateTime.Now.AddSeconds(-1) };
             Assert.True(cached.SaveOffLineMemberBucketInformation());
             manager.RefreshCurrentAccountInfoExtended();
             Assert.Equal(42UL, manager.CurrentAccount.MemberQuotaBytes);
 
-            cached.LastUpdateInformation = DateTime.Now.AddSeconds(-10);
+            cached.LastUpdateInformation = DateTime.Now.AddSeconds(-3);
             cached.SaveOffLineMemberBucketInformation();
-            WorkContext.Instance.ContextSettings["OLCacheTime"] = "5";
             manager.RefreshCurrentAccountInfoExtended();
             Assert.Equal(5000UL, manager.CurrentAccount.MemberQuotaBytes);
             Assert.True(manager.CurrentAccount.IsOnLineInformation);

@@ -117,7 +117,8 @@ namespace ZaldeNix.Tests
             var progress = new List<int>();
             var ends = new List<DeleteReasonCodeError>();
             manager.OnNotifyDeleteFileProgressInfo = (percent, name) => progress.Add(percent);
-            manager.OnDeleteEnd = (errors, code) => ends.Add(code);
+            var failed = new List<object>();
+            manager.OnDeleteEnd = (errors, code) => { ends.Add(code); failed.AddRange(errors); };
 
             Assert.True(manager.StartDeleteFileCollection(versions));
             Assert.Equal(new[] { 50, 100 }, progress);
@@ -125,6 +126,7 @@ namespace ZaldeNix.Tests
 
             Assert.False(manager.StartDeleteFileCollection(versions.Take(1).ToList()));
             Assert.Equal(new[] { DeleteReasonCodeError.Success, DeleteReasonCodeError.Error_DeleteFiles }, ends.ToArray());
+            Assert.Same(versions[0].File, Assert.Single(failed));
         }
 
         [Fact]
