@@ -106,7 +106,7 @@ namespace ZaldeNix
                         {
                             // Only a subset is restored: JoinDate, Login and the
                             // IsActivated/IsDeleted/IsCanceled/IsSuspended flags keep their
-                            // current values. IsOnLineInformation is not changed here either.
+                            // current values. IsOnLineInformation turns false: the data is offline.
                             MemberQuotaBytes = bufferObject.MemberQuotaBytes;
                             MemberUsedBytes = bufferObject.MemberUsedBytes;
                             AccountIsMigrated = bufferObject.AccountIsMigrated;
@@ -123,6 +123,7 @@ namespace ZaldeNix
                             // copied.
                             History = bufferObject.History;
                             LastUpdateInformation = bufferObject.LastUpdateInformation;
+                            IsOnLineInformation = false;
                             ret = true;
                         }
                     }

@@ -220,6 +220,7 @@ namespace ZaldeNix
 
                             // A refusal from the server becomes an exception carrying the reason
                             // code. The catch below logs it and rethrows it to the caller.
+                            OLCoreMapper.CloseChannel(handle);
                             throw new CreateAccountFailedException("Failed to create account reason Code : " + outReasonCode.ToString(CultureInfo.InvariantCulture), outReasonCode, null);
                         }
 
@@ -343,6 +344,7 @@ namespace ZaldeNix
                 account.MemberAuth = mapper.GetMemberAuth();
                 // mod: perform update
                 bRes = mapper.UpdateUsernamePassword(account.MemberAuth,account.Login,account.PassWord, ref reasonCode);
+                mapper.CloseChannel();
                 if (!bRes)
                 {
                     WorkContext.Instance.LogMgr.WriteLog("Can't update account : member token " + (string.IsNullOrEmpty(account.MemberAuth) ? "missing" : "present") + " machine token " + (string.IsNullOrEmpty(account.CurrentMachineAuth) ? "missing" : "present"), LogLevel.Warning);
@@ -674,9 +676,10 @@ namespace ZaldeNix
                     currentAccount.MemberAuth = memberauth;
 
                 var newMachineAuth = string.Empty;
-                // The result of this call is not checked. An empty token would still be stored and
-                // used for the license move.
-                olCloudMapper.CreateMachineAuthEx(currentAccount.MemberAuth, accountSettings.servicetag, ref newMachineAuth);
+                // Without a new token the migration stops here, before the OLMachineID setting is
+                // touched.
+                if (!olCloudMapper.CreateMachineAuthEx(currentAccount.MemberAuth, accountSettings.servicetag, ref newMachineAuth))
+                    throw new Exception("Unable to create the new machine authentication");
 
                 // The new machine token is written both to the account and back into the
                 // OLMachineID setting, so later calls use the new machine.
@@ -693,7 +696,10 @@ namespace ZaldeNix
             }
             catch (Exception ex)
             {
+                // Logged, then rethrown: this method returns nothing, so the exception is how the
+                // caller learns that the migration did not complete.
                 WorkContext.Instance.LogMgr.WriteLog("Can't Do Migration Account : " + ex.Message, LogLevel.Warning);
+                throw;
             }
             finally
             {
@@ -744,18 +750,19 @@ namespace ZaldeNix
 
                         if (olCloudMapper.ServerIsReady())
                         {
+                            bRes = machineListToMigrate.Count > 0;
                             foreach (var oldmachine in machineListToMigrate)
                             {
                                 WorkContext.Instance.LogMgr.WriteLog(string.Format(CultureInfo.InvariantCulture,
                                     "Migrate machine N: {0} - K: {1} ", oldmachine.Name, oldmachine.LicenseCode), LogLevel.Information);
 
-                                // bRes is overwritten on each pass, so the result reflects only
-                                // the last machine migrated.
-                                bRes = olCloudMapper.MigrateLicense(accountSettings.servicetag, currentAccount.CurrentMachineAuth,
+                                // One failed machine makes the whole result false.
+                                var migrated = olCloudMapper.MigrateLicense(accountSettings.servicetag, currentAccount.CurrentMachineAuth,
                                                                     oldmachine.MachineAuth, accountSettings.licensekey);
+                                bRes &= migrated;
 
                                 WorkContext.Instance.LogMgr.WriteLog(string.Format(CultureInfo.InvariantCulture,
-                                    "    ==> Migration status: {0} ", bRes), LogLevel.Information);
+                                    "    ==> Migration status: {0} ", migrated), LogLevel.Information);
                             }
                         }
                     }
@@ -1127,6 +1134,7 @@ namespace ZaldeNix
                 }
 
             }
+            olCloudMapper.CloseChannel();
             return bRes;
         }
 
@@ -1213,7 +1221,7 @@ namespace ZaldeNix
                 NotifyDeleteEnd(errorDeleteFileAndFolderList, DeleteReasonCodeError.Error);
             }
 
-
+            olCloudMapper.CloseChannel();
             return bRes;
         }
 
@@ -1317,7 +1325,7 @@ namespace ZaldeNix
                 NotifyDeleteEnd(errorDeleteFileAndFolderList, DeleteReasonCodeError.Error);
             }
 
-
+            olCloudMapper.CloseChannel();
             return bRes;
 
         }
@@ -1656,6 +1664,7 @@ namespace ZaldeNix
                 {
                     WorkContext.Instance.LogMgr.WriteLog("Update Machine List failed! ", LogLevel.Information);
                 }
+                olPortalMapper.CloseChannel();
 
             }
             catch (Exception ex)

@@ -242,9 +242,10 @@ namespace ZaldeNix
             {
                 if (this._SocketClient != IntPtr.Zero)
                 {
-                    // The handle is not reset to zero after closing, so ChannelIsOk stays true and
-                    // a second call would close it again.
+                    // The handle is reset to zero after closing, so ChannelIsOk turns false and a
+                    // second call closes nothing.
                     CloseChannel(this._SocketClient);
+                    this._SocketClient = IntPtr.Zero;
                 }
             }
             catch (AccessViolationException accessViolationException)
@@ -1306,7 +1307,7 @@ namespace ZaldeNix
                         result.Add(oLMemberStatsRecord);
                     }
                 }
-              
+                FreeBuffer(memberStats);
             }
             catch (Exception exception)
             {
@@ -1913,9 +1914,8 @@ namespace ZaldeNix
 
         public bool RestoreFile(OLFileVersion versionToRestore, string targetPath, GlobalCallBack callback)
         {
-            // Starts as true and becomes false only for a null version, no channel, a target
-            // without a directory, or an exception. A native return code of 0 is only logged and
-            // still reports success.
+            // Starts as true and becomes false for a null version, no channel, a target without a
+            // directory, a missing delta file, a native return code of 0, or an exception.
             bool result = true;
             if (versionToRestore == null)
             {
@@ -1952,11 +1952,13 @@ namespace ZaldeNix
                             if (restoreReturnCode == 0u)
                             {
                                 WorkContext.Instance.LogMgr.WriteLog("Unable to find delta Hydrid file, file not restored", LogLevel.WARNING);
+                                result = false;
                             }
                         }
                         else
                         {
                             WorkContext.Instance.LogMgr.WriteLog("Unable to find delta file, file not restored", LogLevel.WARNING);
+                            result = false;
                         }
                     }
                     else
@@ -1965,6 +1967,7 @@ namespace ZaldeNix
                         if (restoreReturnCode == 0u)
                         {
                             WorkContext.Instance.LogMgr.WriteLog("Unable to find delta Hydrid file, file not restored", LogLevel.WARNING);
+                            result = false;
                         }
                     }
                 }
@@ -2252,6 +2255,7 @@ namespace ZaldeNix
                                 }
                             }
                         }
+                        FreeBuffer(socket);
                     }
                 }
 
@@ -2406,6 +2410,7 @@ namespace ZaldeNix
 
                             }
                         }
+                        FreeBuffer(socket);
                     }
                 }
             }
@@ -2629,6 +2634,7 @@ namespace ZaldeNix
                                     }
                                 }
                             }
+                            FreeBuffer(socket);
                         }
                     }
                 }

@@ -57,19 +57,19 @@ namespace ZaldeNix
         #region Dispose Method
 
         /// <summary>
-        /// Passing true marks the instance as disposed before the call, which makes Dispose skip
-        /// closing the channel.
+        /// Closes the channel first; passing true then marks the instance as disposed, which makes
+        /// later calls to Dispose skip closing the channel.
         /// </summary>
         public void Dispose(bool disposing)
         {
-            isDispose = disposing;
             Dispose();
+            isDispose = disposing;
         }
 
         public void Dispose()
         {
-            // The channel is closed only while the flag is false; the flag is never set
-            // afterwards, so repeated calls close it again.
+            // The channel is closed only while the flag is false; a repeated call finds the
+            // channel already closed.
             if (!isDispose)
             {
                 coreMapper.CloseChannel();

@@ -236,6 +236,11 @@ namespace ZaldeNix.Tests
             Assert.False(manager.LaunchMigration(new OLAccountSettings { servicetag = "ST-NEWER", licensekey = "KEY-2" }, machines));
             Assert.True(Directory.Exists(Path.Combine(server.Root, "anna", "ST-NEWER")));
             Assert.NotEqual(token, WorkContext.Instance.ContextSettings["OLMachineID"]);
+
+            token = WorkContext.Instance.ContextSettings["OLMachineID"];
+            WorkContext.Instance.ContextSettings["OLPassword"] = "changed";
+            Assert.ThrowsAny<Exception>(() => manager.LaunchMigration(settings, "tok-office"));
+            Assert.Equal(token, WorkContext.Instance.ContextSettings["OLMachineID"]);
         }
 
         [Fact]

@@ -60,6 +60,10 @@ namespace ZaldeNix.Tests
 
             index.Dispose();
             Assert.Empty(index.GetChildren(root));
+
+            var disposing = Open();
+            disposing.Dispose(true);
+            Assert.Empty(disposing.GetChildren(root));
         }
 
         [Fact]

@@ -73,11 +73,15 @@ namespace ZaldeNix.Tests
                 return 1;
             };
 
-            Assert.True(RestoreMapper().RestoreFile(first, target, callback));
+            var mapper = RestoreMapper();
+            Assert.True(mapper.RestoreFile(first, target, callback));
             Assert.Equal("first text", System.IO.File.ReadAllText(target));
             Assert.Equal(target, reportedName);
             Assert.Contains((int)CallbackControlCodesEnum.CONTROL_SETDATASIZE, controls);
             Assert.Equal(10, transferred);
+
+            mapper.CloseChannel();
+            Assert.False(mapper.ChannelIsOk());
         }
 
         [Fact]
@@ -96,7 +100,7 @@ namespace ZaldeNix.Tests
             Assert.Equal("delta text", System.IO.File.ReadAllText(Path.Combine(folder, "delta.txt")));
 
             var missing = new OLFileVersion { Id = 12345, File = report, Size = 3 };
-            mapper.RestoreFile(missing, Path.Combine(folder, "missing.txt"), null);
+            Assert.False(mapper.RestoreFile(missing, Path.Combine(folder, "missing.txt"), null));
             Assert.False(System.IO.File.Exists(Path.Combine(folder, "missing.txt")));
         }
 
