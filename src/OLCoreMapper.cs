@@ -44,7 +44,7 @@ namespace ZaldeNix
         public static extern uint GetMemberAuth(IntPtr socket, [MarshalAs(UnmanagedType.LPStr)] StringBuilder memberauth);
 
         [DllImport("OLCoreWrapper.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
-        public static extern uint GetParameters(IntPtr socket, [MarshalAs(UnmanagedType.LPTStr)] string a, [MarshalAs(UnmanagedType.LPTStr)] string b, [MarshalAs(UnmanagedType.LPTStr)] string c, StringBuilder d, int sizeD, StringBuilder e, int sizeE);
+        public static extern uint GetParameters(IntPtr socket, [MarshalAs(UnmanagedType.LPTStr)] string sessionAuthToken, [MarshalAs(UnmanagedType.LPTStr)] string businessUnitId, [MarshalAs(UnmanagedType.LPTStr)] string userId, StringBuilder parameter, int sizeParameter, StringBuilder value, int sizeValue);
 
         [DllImport("OLCoreWrapper.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         public static extern bool IsBackinUpNow();
@@ -74,7 +74,7 @@ namespace ZaldeNix
         public static extern IntPtr SetGetPacketSize(IntPtr socket, ref uint packetsize);
 
         [DllImport("OLCoreWrapper.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
-        public static extern uint SetParameters(IntPtr socket, [MarshalAs(UnmanagedType.LPTStr)] string a, [MarshalAs(UnmanagedType.LPTStr)] string b, [MarshalAs(UnmanagedType.LPTStr)] string c, [MarshalAs(UnmanagedType.LPTStr)] string d, StringBuilder e, int sizeE);
+        public static extern uint SetParameters(IntPtr socket, [MarshalAs(UnmanagedType.LPTStr)] string sessionAuthToken, [MarshalAs(UnmanagedType.LPTStr)] string businessUnitId, [MarshalAs(UnmanagedType.LPTStr)] string userId, [MarshalAs(UnmanagedType.LPTStr)] string parameter, StringBuilder failedParameter, int sizeFailedParameter);
 
         [DllImport("OLCoreWrapper.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern uint SettingsUpdate();
