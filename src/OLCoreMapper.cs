@@ -461,11 +461,11 @@ namespace ZaldeNix
                 try
                 {
                     int tempreason = 0;
-                    int tempA = 0;
-                    int ret = MachineHasAlreadyACloudAccount(this._SocketClient, serviceTag, ref tempA, ref tempreason );
+                    int found = 0;
+                    int ret = MachineHasAlreadyACloudAccount(this._SocketClient, serviceTag, ref found, ref tempreason );
                     reasonCode = tempreason;
                     result = (ret == 1);
-                    cloudAccountFound = (tempA==1);
+                    cloudAccountFound = (found==1);
                     if (!result)
                     {
                         WorkContext.Instance.LogMgr.WriteLog("Error To get Machine Cloud Account information has failed ! ", LogLevel.INFORM);
@@ -530,7 +530,7 @@ namespace ZaldeNix
             }
             return result;
         }
-        public bool DeleteServerFileWrapper(UInt64 machineid, UInt64 volumeid, UInt64 folderId, ulong filecId, ulong archiveId, ref int reasoncode)
+        public bool DeleteServerFileWrapper(UInt64 machineid, UInt64 volumeid, UInt64 folderId, ulong fileId, ulong archiveId, ref int reasoncode)
         {
             bool result = false;
             if (this._SocketClient == IntPtr.Zero)
@@ -539,7 +539,7 @@ namespace ZaldeNix
                 return result;
             }
 
-            int ret = DeleteServerFileEx(this._SocketClient, machineid, volumeid, folderId, filecId, archiveId, ref reasoncode);
+            int ret = DeleteServerFileEx(this._SocketClient, machineid, volumeid, folderId, fileId, archiveId, ref reasoncode);
             result = (ret == 1);
 
             if (!result)
@@ -875,19 +875,19 @@ namespace ZaldeNix
                 machines = loadMachines(this._SocketClient, ref count, ref bufferLength);
                 if (count > 0u && machines != IntPtr.Zero && bufferLength > 0u)
                 {
-                    bool override_ = false;
-                    string or = string.Empty;
+                    bool hasServiceTag = false;
+                    string serviceTag = string.Empty;
                     // The override applies only when the ServiceTag setting exists. A machine
                     // whose name equals it, ignoring case, is shown with the local machine name in
                     // upper case.
-                    override_ = WorkContext.Instance.ContextSettings.TryGetValue("ServiceTag", out or);
+                    hasServiceTag = WorkContext.Instance.ContextSettings.TryGetValue("ServiceTag", out serviceTag);
                     UTF8Encoding utf8Encoding = new UTF8Encoding();
                     int offset = 4;
                     byte[] buffer = new byte[bufferLength];
                     Marshal.Copy(machines, buffer, 0, (int)bufferLength);
                     int len = 0;
                     int sid_len = 0;
-                    int drv_len = 0;
+                    int machineAuthLen = 0;
                     string name;
                     ulong id = 0L;
                     uint created = 0u;
@@ -898,8 +898,8 @@ namespace ZaldeNix
                     {
                         // Each machine record: int32 name length and name, int64 id, uint32
                         // creation seconds, int32 sysID length and sysID, int64 file count, int64
-                        // byte count, then an int32-length drive string that is skipped here. With
-                        // a 5-byte name, a 3-byte sysID and a 2-byte drive string, the record is
+                        // byte count, then an int32-length machine auth that is skipped here. With
+                        // a 5-byte name, a 3-byte sysID and a 2-byte machine auth, the record is
                         // 4+5+8+4+4+3+8+8+4+2 = 50 bytes.
                         len = BitConverter.ToInt32(buffer, offset);
                         offset += 4;
@@ -921,14 +921,14 @@ namespace ZaldeNix
                         offset += 8;
                         bytes = (ulong)BitConverter.ToInt64(buffer, offset);
                         offset += 8;
-                        drv_len = BitConverter.ToInt32(buffer, offset);
+                        machineAuthLen = BitConverter.ToInt32(buffer, offset);
                         offset += 4;
-                        offset += drv_len;
+                        offset += machineAuthLen;
                         OLMachine oLMachine = new OLMachine();
                         oLMachine.Id = id;
-                        if (override_)
+                        if (hasServiceTag)
                         {
-                            if (string.Compare(name, or, StringComparison.OrdinalIgnoreCase) == 0)
+                            if (string.Compare(name, serviceTag, StringComparison.OrdinalIgnoreCase) == 0)
                             {
                                 name = Environment.MachineName.ToUpper();
                             }
@@ -1146,8 +1146,8 @@ namespace ZaldeNix
                     Marshal.Copy(machines, buffer, 0, (int)bufferLength);
                     for (int i = 0; i < count; i++)
                     {
-                        // The Ex record extends the GetMachines layout: the drive string is kept
-                        // as MachineAuth, then come int32 archive, an int32-length license code,
+                        // The Ex record extends the GetMachines layout: the machine auth is kept
+                        // here, then come int32 archive, an int32-length license code,
                         // int64 expiry seconds and int64 bucket size.
                         int len = BitConverter.ToInt32(buffer, offset);
                         offset += 4;
@@ -1171,13 +1171,13 @@ namespace ZaldeNix
                         offset += 8;
                         ulong bytes = (ulong)BitConverter.ToInt64(buffer, offset);
                         offset += 8;
-                        int drv_len = BitConverter.ToInt32(buffer, offset);
+                        int machineAuthLen = BitConverter.ToInt32(buffer, offset);
                         offset += 4;
-                        string drv__;
-                        byte[] drvBytes = new byte[drv_len];
-                        Array.Copy(buffer, offset, drvBytes, 0, drv_len);
-                        drv__ = utf8Encoding.GetString(drvBytes);
-                        offset += drv_len;
+                        string machineAuth;
+                        byte[] machineAuthBytes = new byte[machineAuthLen];
+                        Array.Copy(buffer, offset, machineAuthBytes, 0, machineAuthLen);
+                        machineAuth = utf8Encoding.GetString(machineAuthBytes);
+                        offset += machineAuthLen;
                         int archive = BitConverter.ToInt32(buffer, offset);
                         offset += 4;
                         int licenseCodeLen = BitConverter.ToInt32(buffer, offset);
@@ -1199,7 +1199,7 @@ namespace ZaldeNix
                         oLMachine.SysID = sysID;
                         oLMachine.Archive = archive;
                         oLMachine.LicenseCode = licensecode;
-                        oLMachine.MachineAuth = drv__;
+                        oLMachine.MachineAuth = machineAuth;
                         DateTimeOffset dateTimeOffset = new DateTimeOffset(new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime());
                         dateTimeOffset = dateTimeOffset.AddSeconds((double)created);
                         oLMachine.CreationDateTime = dateTimeOffset.LocalDateTime;
@@ -1556,25 +1556,25 @@ namespace ZaldeNix
             try
             {
 
-                int UP = 0;
-                string sup;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLUseProxy", out sup);
-                int.TryParse(sup, out UP);
+                int useProxy = 0;
+                string useProxyText;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLUseProxy", out useProxyText);
+                int.TryParse(useProxyText, out useProxy);
 
-                uint PP = 0;
-                string spp;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyPort", out spp);
-                uint.TryParse(spp, out PP);
-                string PA;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyAddress", out PA);
+                uint proxyPort = 0;
+                string proxyPortText;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyPort", out proxyPortText);
+                uint.TryParse(proxyPortText, out proxyPort);
+                string proxyAddress;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyAddress", out proxyAddress);
                 
-                string PU ;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyLogin", out PU);
+                string proxyLogin ;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyLogin", out proxyLogin);
 
-                string PW;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyPwd", out PW);
+                string proxyPwd;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyPwd", out proxyPwd);
 
-                this._SocketClient = OpenChannel(userAccount.ServerURL, userAccount.Login, userAccount.PassWord, ref userStatus, UP, PA, PP, PU, PW);
+                this._SocketClient = OpenChannel(userAccount.ServerURL, userAccount.Login, userAccount.PassWord, ref userStatus, useProxy, proxyAddress, proxyPort, proxyLogin, proxyPwd);
             }
             catch (Exception exception)
             {
@@ -1587,27 +1587,27 @@ namespace ZaldeNix
             try
             {
 
-                int UP = 0;
-                string sup;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLUseProxy", out sup);
-                int.TryParse(sup, out UP);
+                int useProxy = 0;
+                string useProxyText;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLUseProxy", out useProxyText);
+                int.TryParse(useProxyText, out useProxy);
 
-                uint PP = 0;
-                string spp;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyPort", out spp);
-                uint.TryParse(spp, out PP);
-                string PA;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyAddress", out PA);
+                uint proxyPort = 0;
+                string proxyPortText;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyPort", out proxyPortText);
+                uint.TryParse(proxyPortText, out proxyPort);
+                string proxyAddress;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyAddress", out proxyAddress);
 
-                string PU;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyLogin", out PU);
+                string proxyLogin;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyLogin", out proxyLogin);
 
-                string PW;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyPwd", out PW);
+                string proxyPwd;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyPwd", out proxyPwd);
 
                 // The indexer throws when OLServerURL is missing; the exception is caught and
                 // logged, and the handle stays as it was.
-                this._SocketClient = OpenChannelNoUser(WorkContext.Instance.ContextSettings["OLServerURL"], UP, PA, PP, PU, PW);
+                this._SocketClient = OpenChannelNoUser(WorkContext.Instance.ContextSettings["OLServerURL"], useProxy, proxyAddress, proxyPort, proxyLogin, proxyPwd);
             }
             catch (Exception exception)
             {
@@ -1620,25 +1620,25 @@ namespace ZaldeNix
             try
             {
 
-                int UP = 0;
-                string sup;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLUseProxy", out sup);
-                int.TryParse(sup, out UP);
+                int useProxy = 0;
+                string useProxyText;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLUseProxy", out useProxyText);
+                int.TryParse(useProxyText, out useProxy);
 
-                uint PP = 0;
-                string spp;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyPort", out spp);
-                uint.TryParse(spp, out PP);
-                string PA;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyAddress", out PA);
+                uint proxyPort = 0;
+                string proxyPortText;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyPort", out proxyPortText);
+                uint.TryParse(proxyPortText, out proxyPort);
+                string proxyAddress;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyAddress", out proxyAddress);
 
-                string PU;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyLogin", out PU);
+                string proxyLogin;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyLogin", out proxyLogin);
 
-                string PW;
-                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyPwd", out PW);
+                string proxyPwd;
+                WorkContext.Instance.ContextSettings.TryGetValue("OLProxyPwd", out proxyPwd);
 
-                this._SocketClient = OpenChannelEx(userAccount.ServerURL, userAccount.CurrentMachineAuth, ref userStatus, UP, PA, PP, PU, PW);
+                this._SocketClient = OpenChannelEx(userAccount.ServerURL, userAccount.CurrentMachineAuth, ref userStatus, useProxy, proxyAddress, proxyPort, proxyLogin, proxyPwd);
             }
             catch (Exception exception)
             {
@@ -1998,7 +1998,7 @@ namespace ZaldeNix
             }
             try
             {
-                IntPtr socket = IntPtr.Zero;
+                IntPtr searchResults = IntPtr.Zero;
                 uint bufferLength = 0u;
                 UTF8Encoding utf8Encoding = new UTF8Encoding();
 
@@ -2041,16 +2041,16 @@ namespace ZaldeNix
                     // path and an int32-length name. With no strings, a record takes 64 bytes.
                     int offset = 4;
                     // bufferLength is not reset between machines; the native call sets it.
-                    socket = Search(this._SocketClient, currentMachine.Key, searchString, ref bufferLength);
-                    if (socket != IntPtr.Zero)
+                    searchResults = Search(this._SocketClient, currentMachine.Key, searchString, ref bufferLength);
+                    if (searchResults != IntPtr.Zero)
                     {   
                         byte[] buffer = new byte[bufferLength];
-                        Marshal.Copy(socket, buffer, 0, (int)bufferLength);
+                        Marshal.Copy(searchResults, buffer, 0, (int)bufferLength);
                         uint resultCount = (uint)BitConverter.ToInt32(buffer, offset);
                         offset += 4;
                         for (int i = 0; i < resultCount; i++)
                         {
-                            OLFile result2 = new OLFile();
+                            OLFile foundFile = new OLFile();
                             bool doProcess = true;
                             
                             ulong filemachineid = (ulong)BitConverter.ToInt64(buffer, offset);
@@ -2170,16 +2170,16 @@ namespace ZaldeNix
                                 DateTimeOffset Temp = new DateTimeOffset(new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime());
                                 Temp = Temp.AddSeconds((double)timestamp);
 
-                                result2.Id = fileid;
-                                result2.Name = filename;
-                                result2.Extension = Path.GetExtension(result2.Name);
+                                foundFile.Id = fileid;
+                                foundFile.Name = filename;
+                                foundFile.Extension = Path.GetExtension(foundFile.Name);
                                 ulong tempvolumeId = filevolumeid;
 
                                 IVolume curentVolume = null;
                                 cacheVolumes.TryGetValue(tempvolumeId, out curentVolume);
                                 // The file is added even when its volume is unknown; it then has
                                 // no ParentFolder or Volume.
-                                result.Add(result2);
+                                result.Add(foundFile);
                                 if (curentVolume == null)
                                 {
 
@@ -2222,40 +2222,40 @@ namespace ZaldeNix
                                             fullpath = mountletter + ":\\" + temppath2;
                                         }
                                     }
-                                    result2.Machine = curentVolume.Machine;
+                                    foundFile.Machine = curentVolume.Machine;
 
-                                    result2.ParentFolder = new OLFolder()
+                                    foundFile.ParentFolder = new OLFolder()
                                     {
                                         FullPath = fullpath,
                                         Id = filefolderid,
                                         Machine = curentVolume.Machine,
                                         Volume = curentVolume
                                     };
-                                    result2.Volume = curentVolume;
+                                    foundFile.Volume = curentVolume;
                                 }
                                 OLFileVersion lastVersion = new OLFileVersion() {Id = fileversionId};
                                 if (lastVersion.Id > 0)
                                 {
-                                    result2.LastBackupedVersion = lastVersion;
+                                    foundFile.LastBackupedVersion = lastVersion;
                                     lastVersion.ModificationDateTime = Temp.LocalDateTime;
                                     // Search results carry no size, since the reply size is not
                                     // used.
                                     lastVersion.Size = 0;
-                                    lastVersion.File = result2;
+                                    lastVersion.File = foundFile;
                                     lastVersion.Backup = TargetOLBackup;
 
-                                    OLHybridFileVersion LocalFile = GetLastHybridFileVersion(result2, PathCache);
+                                    OLHybridFileVersion LocalFile = GetLastHybridFileVersion(foundFile, PathCache);
                                     if (LocalFile != null)
                                     {
-                                        if (LocalFile.ModificationDateTime > result2.LastBackupedVersion.ModificationDateTime)
+                                        if (LocalFile.ModificationDateTime > foundFile.LastBackupedVersion.ModificationDateTime)
                                         {
-                                            result2.LastBackupedVersion = LocalFile;
+                                            foundFile.LastBackupedVersion = LocalFile;
                                         }
                                     }
                                 }
                             }
                         }
-                        FreeBuffer(socket);
+                        FreeBuffer(searchResults);
                     }
                 }
 
@@ -2317,7 +2317,7 @@ namespace ZaldeNix
                 // FileNameConstraint.
                 query.FileNameConstraint = directory.Parent != null ? directory.Parent.FullName : directory.FullName;
 
-                IntPtr socket = IntPtr.Zero;
+                IntPtr searchResults = IntPtr.Zero;
                 uint bufferLength = 0u;
                 UTF8Encoding utf8Encoding = new UTF8Encoding();
 
@@ -2335,11 +2335,11 @@ namespace ZaldeNix
                 foreach (KeyValuePair<ulong, IMachine> currentMachine in cacheMachines)
                 {
                     int offset = 4;
-                    socket = Search(this._SocketClient, currentMachine.Key, searchString, ref bufferLength);
-                    if (socket != IntPtr.Zero)
+                    searchResults = Search(this._SocketClient, currentMachine.Key, searchString, ref bufferLength);
+                    if (searchResults != IntPtr.Zero)
                     {
                         byte[] buffer = new byte[bufferLength];
-                        Marshal.Copy(socket, buffer, 0, (int)bufferLength);
+                        Marshal.Copy(searchResults, buffer, 0, (int)bufferLength);
                         uint resultCount = (uint)BitConverter.ToInt32(buffer, offset);
                         offset += 4;
                         for (int i = 0; i < resultCount; i++)
@@ -2410,7 +2410,7 @@ namespace ZaldeNix
 
                             }
                         }
-                        FreeBuffer(socket);
+                        FreeBuffer(searchResults);
                     }
                 }
             }
@@ -2467,16 +2467,16 @@ namespace ZaldeNix
                     {
                         nBytesRecvd = 0u;
                         pos = 4;
-                        IntPtr socket = Search(this._SocketClient, currentMachine.Key, currentQuery.QueryCommandText, ref nBytesRecvd);
-                        if (socket != IntPtr.Zero)
+                        IntPtr searchResults = Search(this._SocketClient, currentMachine.Key, currentQuery.QueryCommandText, ref nBytesRecvd);
+                        if (searchResults != IntPtr.Zero)
                         {
                             byte[] buffer = new byte[nBytesRecvd];
-                            Marshal.Copy(socket, buffer, 0, (int)nBytesRecvd);
+                            Marshal.Copy(searchResults, buffer, 0, (int)nBytesRecvd);
                             uint resultCount = (uint)BitConverter.ToInt32(buffer, pos);
                             pos += 4;
                             for (int i = 0; i < resultCount; i++)
                             {
-                                OLFile result2 = new OLFile();
+                                OLFile foundFile = new OLFile();
                                 bool doProcess = true;
 
                                 ulong filemachineid = (ulong)BitConverter.ToInt64(buffer, pos);
@@ -2550,14 +2550,14 @@ namespace ZaldeNix
                                         DateTimeOffset Temp = new DateTimeOffset(new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime());
                                         Temp = Temp.AddSeconds((double)timestamp);
 
-                                        result2.Id = fileid;
-                                        result2.Name = filename;
-                                        result2.Extension = Path.GetExtension(result2.Name);
+                                        foundFile.Id = fileid;
+                                        foundFile.Name = filename;
+                                        foundFile.Extension = Path.GetExtension(foundFile.Name);
                                         ulong tempvolumeId = filevolumeid;
 
                                         IVolume curentVolume = null;
                                         cacheVolumes.TryGetValue(tempvolumeId, out curentVolume);
-                                        result.Add(result2);
+                                        result.Add(foundFile);
                                         if (curentVolume == null)
                                         {
 
@@ -2601,40 +2601,40 @@ namespace ZaldeNix
                                                 }
                                             }
 
-                                            result2.Machine = curentVolume.Machine;
+                                            foundFile.Machine = curentVolume.Machine;
 
-                                            result2.ParentFolder = new OLFolder()
+                                            foundFile.ParentFolder = new OLFolder()
                                             {
                                                 FullPath = fullpath,
                                                 Id = filefolderid,
                                                 Machine = curentVolume.Machine,
                                                 Volume = curentVolume
                                             };
-                                            result2.Volume = curentVolume;
+                                            foundFile.Volume = curentVolume;
                                         }
 
                                         OLFileVersion lastVersion = new OLFileVersion() { Id = fileversionId };
                                         if (lastVersion.Id > 0)
                                         {
-                                            result2.LastBackupedVersion = lastVersion;
+                                            foundFile.LastBackupedVersion = lastVersion;
                                             lastVersion.ModificationDateTime = Temp.LocalDateTime;
                                             lastVersion.Size = 0;
-                                            lastVersion.File = result2;
+                                            lastVersion.File = foundFile;
                                             lastVersion.Backup = TargetOLBackup;
 
-                                            OLHybridFileVersion LocalFile = GetLastHybridFileVersion(result2, PathCache);
+                                            OLHybridFileVersion LocalFile = GetLastHybridFileVersion(foundFile, PathCache);
                                             if (LocalFile != null)
                                             {
-                                                if (LocalFile.ModificationDateTime > result2.LastBackupedVersion.ModificationDateTime)
+                                                if (LocalFile.ModificationDateTime > foundFile.LastBackupedVersion.ModificationDateTime)
                                                 {
-                                                    result2.LastBackupedVersion = LocalFile;
+                                                    foundFile.LastBackupedVersion = LocalFile;
                                                 }
                                             }
                                         }
                                     }
                                 }
                             }
-                            FreeBuffer(socket);
+                            FreeBuffer(searchResults);
                         }
                     }
                 }
