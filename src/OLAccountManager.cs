@@ -299,7 +299,7 @@ namespace ZaldeNix
                     // An availability value of 3 is reported as code 4 with the "already exist"
                     // message. Every other value is passed on as the reason code.
                     if (isAvailable == 3)
-                        throw new CreateAccountFailedException("Failed to create trial cloud account username already exist", 4, new Exception());
+                        throw new CreateAccountFailedException("Failed to create trial cloud account username already exist", (ulong)CreationReasonCodeError.USERNAME_NOT_AVAILABLE, new Exception());
 
                     throw new CreateAccountFailedException("Failed to create trial cloud account reason Code : " + isAvailable.ToString(CultureInfo.InvariantCulture), isAvailable, null);
                 }
@@ -351,7 +351,7 @@ namespace ZaldeNix
                     // Reason 3 is mapped to code 4, the same code the trial path uses for a taken
                     // username. All other reasons map to code 10.
                     if (reasonCode == 3) // username unavailable
-                        throw new CreateAccountFailedException("Unable to update user account username already exist", 4, new Exception());
+                        throw new CreateAccountFailedException("Unable to update user account username already exist", (ulong)CreationReasonCodeError.USERNAME_NOT_AVAILABLE, new Exception());
 
                     throw new CreateAccountFailedException("Unable to update user account reason " + reasonCode.ToString(CultureInfo.InvariantCulture), 10, new Exception());
 

@@ -1272,13 +1272,13 @@ namespace ZaldeNix
                     offset += 8;
                     // All bits set marks a missing time, and the ref argument keeps the caller's
                     // value.
-                    if (time < 18446744073709551615UL)
+                    if (time < ulong.MaxValue)
                     {
                         lastLoginDateTime = dateTimeOffset.AddSeconds(time).LocalDateTime;
                     }
                     time = BitConverter.ToUInt64(buffer, offset);
                     offset += 8;
-                    if (time < 18446744073709551615UL)
+                    if (time < ulong.MaxValue)
                     {
                        lastBackupDateTime = dateTimeOffset.AddSeconds(time).LocalDateTime;
                     }
@@ -1291,7 +1291,7 @@ namespace ZaldeNix
                         OLMemberStatsRecord oLMemberStatsRecord = new OLMemberStatsRecord();
                         time = BitConverter.ToUInt64(buffer, offset);
                         offset += 8;
-                        if (time < 18446744073709551615UL)
+                        if (time < ulong.MaxValue)
                         {
                             oLMemberStatsRecord.ReferenceDateTime = dateTimeOffset.AddSeconds(time).LocalDateTime;
                         }
