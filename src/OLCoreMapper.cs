@@ -597,7 +597,7 @@ namespace ZaldeNix
 
                 string PathCache;
                 WorkContext.Instance.ContextSettings.TryGetValue("OLLocalCachePath", out PathCache);
-                if (!(Folder).IsRoot)
+                if (!Folder.IsRoot)
                 {
                     // The root folder is requested with folder code 0; any other folder uses its
                     // own Id.
@@ -770,18 +770,16 @@ namespace ZaldeNix
                     // Local deltas are named "<folderId>_<fileId>_<versionId>_<timestamp>.dat"
                     // under the cache root. The prefix match is case-insensitive and needs
                     // LastBackupedVersion to be set already.
-                    string SearchString = string.Format(Path.Combine(LocalStorageRoot, "{0}_{1}_{2}_"),( File.ParentFolder).Id.ToString(), File.Id.ToString(), File.LastBackupedVersion.Id.ToString());
+                    string SearchString = string.Format(Path.Combine(LocalStorageRoot, "{0}_{1}_{2}_"), File.ParentFolder.Id.ToString(), File.Id.ToString(), File.LastBackupedVersion.Id.ToString());
                     // The root is enumerated as it is, so that paths come back in the same
                     // form as SearchString builds with Path.Combine. The descending
                     // string sort means timestamps only order correctly when they have the same
                     // number of digits; for example "999" sorts above "1000".
                     var filename = Directory.EnumerateFiles(LocalStorageRoot).Where(file => file.ToLower().StartsWith(SearchString.ToLower()) && file.ToLower().EndsWith(".dat")).OrderByDescending(file => file).FirstOrDefault();
 
-                    string Temp;
                     if (!string.IsNullOrEmpty(filename))
                     {
-                        Temp = Path.GetFileNameWithoutExtension(filename);
-                        string[] comp = Temp.Split(new[] { '_' });
+                        string[] comp = Path.GetFileNameWithoutExtension(filename).Split(new[] { '_' });
                         ulong Timestamp = 0;
                         // The fourth underscore-separated part is the timestamp in seconds. If it
                         // does not parse, Timestamp stays 0 and the version is dated at the epoch.
@@ -823,17 +821,14 @@ namespace ZaldeNix
             {
                 if (!string.IsNullOrEmpty(LocalStorageRoot) && Directory.Exists(LocalStorageRoot))
                 {
-                    string SearchString = string.Format(Path.Combine(LocalStorageRoot, "{0}_{1}_{2}_"), (File.ParentFolder).Id.ToString(), File.Id.ToString(), File.LastBackupedVersion.Id.ToString());
+                    string SearchString = string.Format(Path.Combine(LocalStorageRoot, "{0}_{1}_{2}_"), File.ParentFolder.Id.ToString(), File.Id.ToString(), File.LastBackupedVersion.Id.ToString());
                     var filenames = Directory.EnumerateFiles(LocalStorageRoot).Where(file => file.ToLower().StartsWith(SearchString.ToLower()) && file.ToLower().EndsWith(".dat")).OrderByDescending(file => file);
                     OLHybridFileVersion LocalFile;
-                    string Temp;
                     foreach (string filename in filenames)
                     {
                         if (!string.IsNullOrEmpty(filename))
                         {
-                            LocalFile = new OLHybridFileVersion();
-                            Temp = Path.GetFileNameWithoutExtension(filename);
-                            string[] comp = Temp.Split(new[] { '_' });
+                            string[] comp = Path.GetFileNameWithoutExtension(filename).Split(new[] { '_' });
                             ulong Timestamp = 0;
                             ulong.TryParse(comp[3], out Timestamp);
                             LocalFile = new OLHybridFileVersion();
@@ -1048,15 +1043,13 @@ namespace ZaldeNix
                         oLCancelationItem.Title = title;
 
                         // Myid
-                        int Myid = BitConverter.ToInt32(buffer, offset);
-                        oLCancelationItem.Myid = Myid;
+                        oLCancelationItem.Myid = BitConverter.ToInt32(buffer, offset);
                         // Myid is read as int32, but the offset moves by 8, so the upper 4 bytes
                         // are skipped. Reserved2 to Reserved5 below follow the same pattern.
                         offset += 8;
 
                         // Reserved
-                        int reserved1 = BitConverter.ToInt32(buffer, offset);
-                        oLCancelationItem.Reserved1 = reserved1;
+                        oLCancelationItem.Reserved1 = BitConverter.ToInt32(buffer, offset);
                         offset += 4;
                         
                         // ReservedStr
@@ -1074,20 +1067,16 @@ namespace ZaldeNix
 
                         oLCancelationItem.ReservedStr1 = title;
 
-                        int Reserved2 = BitConverter.ToInt32(buffer, offset);
-                        oLCancelationItem.Reserved2 = Reserved2;
+                        oLCancelationItem.Reserved2 = BitConverter.ToInt32(buffer, offset);
                         offset += 8;
 
-                        int Reserved3 = BitConverter.ToInt32(buffer, offset);
-                        oLCancelationItem.Reserved3 = Reserved3;
+                        oLCancelationItem.Reserved3 = BitConverter.ToInt32(buffer, offset);
                         offset += 8;
 
-                        int Reserved4 = BitConverter.ToInt32(buffer, offset);
-                        oLCancelationItem.Reserved4 = Reserved4;
+                        oLCancelationItem.Reserved4 = BitConverter.ToInt32(buffer, offset);
                         offset += 8;
 
-                        int Reserved5 = BitConverter.ToInt32(buffer, offset);
-                        oLCancelationItem.Reserved5 = Reserved5;
+                        oLCancelationItem.Reserved5 = BitConverter.ToInt32(buffer, offset);
                         offset += 8;
 
                         // last reserved
@@ -1201,14 +1190,14 @@ namespace ZaldeNix
                         oLMachine.LicenseCode = licensecode;
                         oLMachine.MachineAuth = machineAuth;
                         DateTimeOffset dateTimeOffset = new DateTimeOffset(new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime());
-                        dateTimeOffset = dateTimeOffset.AddSeconds((double)created);
+                        dateTimeOffset = dateTimeOffset.AddSeconds(created);
                         oLMachine.CreationDateTime = dateTimeOffset.LocalDateTime;
                         // An expiry of long.MaxValue or more, for example all bits set, is taken
                         // to mean no expiry, and ExpiryDateTime is left unset.
                         if (expiry_unsigned < long.MaxValue)
                         {
                             dateTimeOffset = new DateTimeOffset(new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime());
-                            dateTimeOffset = dateTimeOffset.AddSeconds((double)expiry_unsigned);
+                            dateTimeOffset = dateTimeOffset.AddSeconds(expiry_unsigned);
                             oLMachine.ExpiryDateTime = dateTimeOffset.LocalDateTime;
                         }
 
@@ -1296,13 +1285,11 @@ namespace ZaldeNix
                             oLMemberStatsRecord.ReferenceDateTime = dateTimeOffset.AddSeconds(time).LocalDateTime;
                         }
                         
-                        ulong value = BitConverter.ToUInt64(buffer, offset);
+                        oLMemberStatsRecord.FileCount = BitConverter.ToUInt64(buffer, offset);
                         offset += 8;
-                        oLMemberStatsRecord.FileCount = value;
                         
-                        value = BitConverter.ToUInt64(buffer, offset);
+                        oLMemberStatsRecord.FileSize = BitConverter.ToUInt64(buffer, offset);
                         offset += 8;
-                        oLMemberStatsRecord.FileSize = value;
                         
                         result.Add(oLMemberStatsRecord);
                     }
@@ -1391,7 +1378,7 @@ namespace ZaldeNix
                 uint bufferLength = 0u;
                 string PathCache;
                 WorkContext.Instance.ContextSettings.TryGetValue("OLLocalCachePath", out PathCache);
-                fileVersions = loadVersion(this._SocketClient, ref count, ref bufferLength, (file.ParentFolder).Machine.Id, (file.ParentFolder).Volume.Id, (file.ParentFolder).Id, file.Id);
+                fileVersions = loadVersion(this._SocketClient, ref count, ref bufferLength, file.ParentFolder.Machine.Id, file.ParentFolder.Volume.Id, file.ParentFolder.Id, file.Id);
                 if (count > 0u && fileVersions != IntPtr.Zero && bufferLength > 0u)
                 {
                     int offset = 0;
@@ -2099,9 +2086,8 @@ namespace ZaldeNix
                             // cached, it falls through and is handled like a file.
                             if (contenType == 1)
                             {
-                                ulong tempvolumeId = filevolumeid;
                                 IVolume curentVolume = null;
-                                cacheVolumes.TryGetValue(tempvolumeId, out curentVolume);
+                                cacheVolumes.TryGetValue(filevolumeid, out curentVolume);
                                 if (curentVolume != null)
                                 {
                                     string fullpath;
@@ -2167,23 +2153,22 @@ namespace ZaldeNix
 
                             if (doProcess)
                             {
-                                DateTimeOffset Temp = new DateTimeOffset(new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime());
-                                Temp = Temp.AddSeconds((double)timestamp);
+                                DateTimeOffset dateTimeOffset = new DateTimeOffset(new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime());
+                                dateTimeOffset = dateTimeOffset.AddSeconds(timestamp);
 
                                 foundFile.Id = fileid;
                                 foundFile.Name = filename;
                                 foundFile.Extension = Path.GetExtension(foundFile.Name);
-                                ulong tempvolumeId = filevolumeid;
 
                                 IVolume curentVolume = null;
-                                cacheVolumes.TryGetValue(tempvolumeId, out curentVolume);
+                                cacheVolumes.TryGetValue(filevolumeid, out curentVolume);
                                 // The file is added even when its volume is unknown; it then has
                                 // no ParentFolder or Volume.
                                 result.Add(foundFile);
                                 if (curentVolume == null)
                                 {
 
-                                    WorkContext.Instance.LogMgr.WriteLog("unable to find volume #" + tempvolumeId.ToString(CultureInfo.InvariantCulture) + " in cache", LogLevel.INFORM);
+                                    WorkContext.Instance.LogMgr.WriteLog("unable to find volume #" + filevolumeid.ToString(CultureInfo.InvariantCulture) + " in cache", LogLevel.INFORM);
                                 }
                                 else
                                 {
@@ -2237,7 +2222,7 @@ namespace ZaldeNix
                                 if (lastVersion.Id > 0)
                                 {
                                     foundFile.LastBackupedVersion = lastVersion;
-                                    lastVersion.ModificationDateTime = Temp.LocalDateTime;
+                                    lastVersion.ModificationDateTime = dateTimeOffset.LocalDateTime;
                                     // Search results carry no size, since the reply size is not
                                     // used.
                                     lastVersion.Size = 0;
@@ -2547,21 +2532,20 @@ namespace ZaldeNix
                                     if (doProcess)
                                     {
 
-                                        DateTimeOffset Temp = new DateTimeOffset(new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime());
-                                        Temp = Temp.AddSeconds((double)timestamp);
+                                        DateTimeOffset dateTimeOffset = new DateTimeOffset(new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime());
+                                        dateTimeOffset = dateTimeOffset.AddSeconds(timestamp);
 
                                         foundFile.Id = fileid;
                                         foundFile.Name = filename;
                                         foundFile.Extension = Path.GetExtension(foundFile.Name);
-                                        ulong tempvolumeId = filevolumeid;
 
                                         IVolume curentVolume = null;
-                                        cacheVolumes.TryGetValue(tempvolumeId, out curentVolume);
+                                        cacheVolumes.TryGetValue(filevolumeid, out curentVolume);
                                         result.Add(foundFile);
                                         if (curentVolume == null)
                                         {
 
-                                            WorkContext.Instance.LogMgr.WriteLog("unable to find volume #" + tempvolumeId.ToString(CultureInfo.InvariantCulture) + " in cache", LogLevel.INFORM);
+                                            WorkContext.Instance.LogMgr.WriteLog("unable to find volume #" + filevolumeid.ToString(CultureInfo.InvariantCulture) + " in cache", LogLevel.INFORM);
                                         }
                                         else
                                         {
@@ -2617,7 +2601,7 @@ namespace ZaldeNix
                                         if (lastVersion.Id > 0)
                                         {
                                             foundFile.LastBackupedVersion = lastVersion;
-                                            lastVersion.ModificationDateTime = Temp.LocalDateTime;
+                                            lastVersion.ModificationDateTime = dateTimeOffset.LocalDateTime;
                                             lastVersion.Size = 0;
                                             lastVersion.File = foundFile;
                                             lastVersion.Backup = TargetOLBackup;
@@ -2900,10 +2884,10 @@ namespace ZaldeNix
                     WorkContext.Instance.LogMgr.WriteLog("Unable to get member Information reason ", LogLevel.WARNING);
                     return result;
                 }
-                DateTimeOffset Temp = new DateTimeOffset(new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime());
+                DateTimeOffset dateTimeOffset = new DateTimeOffset(new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime());
                 // All bits set marks a missing join date.
                 if (joindate < UInt64.MaxValue)
-                    memberAccount.JoinDate = Temp.AddSeconds(joindate).LocalDateTime;
+                    memberAccount.JoinDate = dateTimeOffset.AddSeconds(joindate).LocalDateTime;
 
                 memberAccount.IsActivated = (activated == 1);
                 memberAccount.IsDeleted = (deleted == 1);
