@@ -1856,7 +1856,7 @@ namespace ZaldeNix
             if (!WorkContext.Instance.ContextSettings.TryGetValue("OLCacheTime", out value))
                 cacheTime = 30;
             else if (!string.IsNullOrEmpty(value))
-                int.TryParse(value.ToString(CultureInfo.InvariantCulture), out cacheTime);
+                int.TryParse(value, out cacheTime);
 
             // int.TryParse leaves 0 on failure, so this check also covers values that do not
             // parse.

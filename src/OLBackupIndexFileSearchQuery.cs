@@ -26,9 +26,7 @@ namespace ZaldeNix
                     return string.Empty;
                 }
 
-                var condition = string.Empty;
-                var commandText = condition;
-                return commandText;
+                return string.Empty;
             }
         }
 
@@ -45,9 +43,7 @@ namespace ZaldeNix
                     return string.Empty;
                 }
 
-                var condition = string.Empty;
-                var commandText = condition;
-                return commandText;
+                return string.Empty;
             }
         }
 
@@ -66,26 +62,23 @@ namespace ZaldeNix
 
                 // Wraps the name in LIKE-style wildcards, e.g. "doc" becomes "%doc%"; a
                 // category-only query with no name gives "%%", which matches any name.
-                var condition = "%" + this.FileNameConstraint + "%";
-                    
-                return condition;
+                return "%" + this.FileNameConstraint + "%";
             }
         }
         #endregion
 
         /// <summary>
         /// The category collection is shared with the source query, not copied, so later changes to
-        /// one show in the other; targetQuery must not be null.
+        /// one show in the other; sourceQuery must not be null.
         /// </summary>
-        public static OLBackupIndexFileSearchQuery CopyFrom(BackupIndexFileSearchQuery targetQuery)
+        public static OLBackupIndexFileSearchQuery CopyFrom(BackupIndexFileSearchQuery sourceQuery)
         {
-            var destQuery = new OLBackupIndexFileSearchQuery()
+            return new OLBackupIndexFileSearchQuery()
                                                 {
-                                                    FileNameConstraint = targetQuery.FileNameConstraint,
-                                                    FilterByCategories = targetQuery.FilterByCategories,
-                                                    SearchContext = targetQuery.SearchContext
+                                                    FileNameConstraint = sourceQuery.FileNameConstraint,
+                                                    FilterByCategories = sourceQuery.FilterByCategories,
+                                                    SearchContext = sourceQuery.SearchContext
                                                 };
-            return destQuery;
         }
     }
 }

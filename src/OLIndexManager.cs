@@ -195,7 +195,7 @@ namespace ZaldeNix
             {
                 foreach (KeyValuePair<ulong, IMachine> kp in cacheMachines)
                 {
-                    machines.Add((IMachine)kp.Value);
+                    machines.Add(kp.Value);
                 }
                 return machines;
             }
@@ -244,7 +244,7 @@ namespace ZaldeNix
             {
                 foreach (var dicentryVolume in cacheVolumes)
                 {
-                    volumeList.Add((IVolume)dicentryVolume.Value);
+                    volumeList.Add(dicentryVolume.Value);
                 }
 
                 return volumeList;
