@@ -63,7 +63,7 @@ namespace ZaldeNix
             /// Kept between calls so the last estimate is reused while no files have been processed
             /// yet.
             /// </summary>
-            private int lastsecondsRemaining;
+            private int lastSecondsRemaining;
             private KD_last_status_code lastErrorCode = KD_last_status_code.en_lsc_default_code;
             private DateTime backupProcessStarted;
         #endregion
@@ -87,8 +87,8 @@ namespace ZaldeNix
                         // The service is reported Started only when the path setting is present
                         // and any process named "Backup" is running; the path itself is not
                         // compared with that process.
-                        var backupeServicePath = WorkContext.Instance.ContextSettings["OLBackupServiceExePath"];
-                        if (!string.IsNullOrEmpty(backupeServicePath))
+                        var backupServicePath = WorkContext.Instance.ContextSettings["OLBackupServiceExePath"];
+                        if (!string.IsNullOrEmpty(backupServicePath))
                         {
                             state = enumOnlineBackupServiceState.Stopped;
                             var processes = Process.GetProcessesByName("Backup");
@@ -196,8 +196,8 @@ namespace ZaldeNix
                 // backup starts.
                 if (OLCoreMapper.CreateEFSSystem())
                 {
-                    var bakupRetVAl = OLCoreMapper.BackupNow();
-                    if (bakupRetVAl != 1)
+                    var backupRetVal = OLCoreMapper.BackupNow();
+                    if (backupRetVal != 1)
                     {
                         this.isBackingUp = false;
                     }
@@ -240,18 +240,18 @@ namespace ZaldeNix
 
             try
             {
-                var backupeServicePath = WorkContext.Instance.ContextSettings["OLBackupServiceExePath"];
-                if (!string.IsNullOrEmpty(backupeServicePath) && File.Exists(backupeServicePath))
+                var backupServicePath = WorkContext.Instance.ContextSettings["OLBackupServiceExePath"];
+                if (!string.IsNullOrEmpty(backupServicePath) && File.Exists(backupServicePath))
                 {
                     var proc = new Process
                         {
                             StartInfo =
                                 {
                                     FileName =
-                                        backupeServicePath,
+                                        backupServicePath,
                                     WorkingDirectory =
                                         Path.GetDirectoryName(
-                                            backupeServicePath),
+                                            backupServicePath),
                                     UseShellExecute =
                                         false,
                                     CreateNoWindow =
@@ -308,7 +308,7 @@ namespace ZaldeNix
         /// </summary>
         private void GetStep(IntPtr lastStatus, int last_status_code)
         {
-            bool needCancelate = false;
+            bool needCancel = false;
             var stepChanged = this.OnStepChanged;
             if (stepChanged != null)
             {
@@ -352,7 +352,7 @@ namespace ZaldeNix
                 // what lets the watcher and NotifyProgessInfo see the backup as finished.
                 case KD_last_status_code.en_lsc_lost_connection_to_server:
                     this.doNotifyFileProgress = true;
-                    needCancelate = true;
+                    needCancel = true;
                     break;
 
                 case KD_last_status_code.en_lsc_updated_program_file:
@@ -373,12 +373,12 @@ namespace ZaldeNix
 
                 case KD_last_status_code.en_lsc_network_is_not_connected:
                     this.doNotifyFileProgress = true;
-                    needCancelate = true;
+                    needCancel = true;
                     break;
 
                 case KD_last_status_code.en_lsc_server_is_performing_maintenance:
                     this.doNotifyFileProgress = true;
-                    needCancelate = true;
+                    needCancel = true;
                     break;
 
                 case KD_last_status_code.en_lsc_processing:
@@ -403,18 +403,18 @@ namespace ZaldeNix
 
                 case KD_last_status_code.en_lsc_no_folders_selected_for_backup:
                     this.doNotifyFileProgress = true;
-                    needCancelate = true;
+                    needCancel = true;
                     break;
 
                 // Nothing to back up, so the run ends without per-file progress.
                 case KD_last_status_code.en_lsc_backup_is_up_to_date:
                     this.doNotifyFileProgress = false;
-                    needCancelate = true;
+                    needCancel = true;
                     break;
 
                 case KD_last_status_code.en_lsc_supend_backup_only:
                     this.doNotifyFileProgress = true;
-                    needCancelate = true;
+                    needCancel = true;
                     break;
 
                 case KD_last_status_code.en_lsc_request_crcs:
@@ -443,17 +443,17 @@ namespace ZaldeNix
 
                 case KD_last_status_code.en_lsc_blocked_out:
                     this.doNotifyFileProgress = true;
-                    needCancelate = true;
+                    needCancel = true;
                     break;
 
                 case KD_last_status_code.en_lsc_lost_connection_to_proxy_server:
                     this.doNotifyFileProgress = true;
-                    needCancelate = true;
+                    needCancel = true;
                     break;
 
                 case KD_last_status_code.en_lsc_proxy_authentication_failed:
                     this.doNotifyFileProgress = true;
-                    needCancelate = true;
+                    needCancel = true;
                     break;
 
                 case KD_last_status_code.en_lsc_default_code:
@@ -462,11 +462,11 @@ namespace ZaldeNix
 
                 // Any code not listed is treated as a reason to stop.
                 default:
-                    needCancelate = true;
+                    needCancel = true;
                     break;
             }
 
-            if (needCancelate)
+            if (needCancel)
             {
                 this.isBackingUp = false;
             }
@@ -504,17 +504,14 @@ namespace ZaldeNix
         private TimeSpan CalculateEta(DateTime processStarted, int totalElements, int processedElements)
         {
             
-            var timeEllapsed = DateTime.Now - processStarted;
+            var timeElapsed = DateTime.Now - processStarted;
             if (processedElements > 0)
             {
                 // The cast cuts fractions, and a very long run could overflow int.
-                int iEstimatesSecondRemaining = (int)((timeEllapsed.TotalSeconds / processedElements) * (totalElements - processedElements));
-                lastsecondsRemaining = iEstimatesSecondRemaining;    
+                lastSecondsRemaining = (int)((timeElapsed.TotalSeconds / processedElements) * (totalElements - processedElements));
             }
             
-            var retValue = new TimeSpan(0, 0, 0, lastsecondsRemaining);
-
-            return retValue;
+            return new TimeSpan(0, 0, 0, lastSecondsRemaining);
         }
 
         private void NotifyProgessInfo(
